@@ -113,7 +113,7 @@ namespace MiroDor
 
                 signedXml.LoadXml((XmlElement)nodeList[0]); // read signature and certificate
 
-                var cert = new X509Certificate2(Encoding.UTF8.GetBytes(signedXml.Signature.KeyInfo.GetXml().GetElementsByTagName("X509Certificate").Item(0).InnerText));
+                var cert = new X509Certificate2(Convert.FromBase64String(signedXml.Signature.KeyInfo.GetXml().GetElementsByTagName("X509Certificate").Item(0).InnerText));
                 cert.GetSerialNumber();
 
                 return cert;
@@ -145,7 +145,7 @@ namespace MiroDor
 
                 signedXml.LoadXml((XmlElement)nodeList[0]); // read signature and certificate
 
-                var cert = new X509Certificate2(Encoding.UTF8.GetBytes(signedXml.Signature.KeyInfo.GetXml().GetElementsByTagName("X509Certificate").Item(0).InnerText));
+                var cert = new X509Certificate2(Convert.FromBase64String(signedXml.Signature.KeyInfo.GetXml().GetElementsByTagName("X509Certificate").Item(0).InnerText));
                 cert.GetSerialNumber();
 
                 return cert;

@@ -25,6 +25,7 @@ using System.Security.Cryptography.Xml;
 using Org.BouncyCastle.X509.Store;
 using MiroDor.Timestamping;
 using MiroDor.Certificates;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace MiroDor.Cades
 {
@@ -291,7 +292,7 @@ namespace MiroDor.Cades
                         crlUrl = GetCertCRL(element.Certificate, false);
                         if (!string.IsNullOrEmpty(crlUrl))
                         {
-                            byte[] crlBytes = HttpHelper.DownloadBytes(new Uri(crlUrl));
+                            byte[] crlBytes = HttpTransport.Get(new Uri(crlUrl));
                             // CRLs at or above MaxCrlSize, 20971520 bytes (20 MiB) by default, are
                             // left out rather than failing the signature.
                             if (crlBytes != null && crlBytes.Length < MaxCrlSize)
@@ -307,7 +308,7 @@ namespace MiroDor.Cades
                     crlUrl = GetCertCRL(signerCert, false);
                     if (!string.IsNullOrEmpty(crlUrl))
                     {
-                        byte[] crlBytes = HttpHelper.DownloadBytes(new Uri(crlUrl));
+                        byte[] crlBytes = HttpTransport.Get(new Uri(crlUrl));
                         if (crlBytes != null && crlBytes.Length < MaxCrlSize)
                         {
                             CRLRevocationInfo.Add(crlBytes);
@@ -351,8 +352,8 @@ namespace MiroDor.Cades
                         Org.BouncyCastle.Asn1.X509.CrlDistPoint distPoint = Org.BouncyCastle.Asn1.X509.CrlDistPoint.GetInstance(oct);
                         foreach (Org.BouncyCastle.Asn1.X509.DistributionPoint dPoint in distPoint.GetDistributionPoints())
                         {
-                            Org.BouncyCastle.Asn1.X509.DistributionPointName dpn = dPoint.distributionPoint;
-                            if (dpn != null && dpn.type == Org.BouncyCastle.Asn1.X509.DistributionPointName.FullName)
+                            Org.BouncyCastle.Asn1.X509.DistributionPointName dpn = dPoint.DistributionPointName;
+                            if (dpn != null && dpn.PointType == Org.BouncyCastle.Asn1.X509.DistributionPointName.FullName)
                             {
                                 Org.BouncyCastle.Asn1.X509.GeneralName[] genNames = Org.BouncyCastle.Asn1.X509.GeneralNames.GetInstance(dpn.Name).GetNames();
 
@@ -856,7 +857,7 @@ namespace MiroDor.Cades
                 #endregion
 
                 #region Attribute Certificate Values and Revocation values
-                if (SignatureStandard == CadesSignatureStandard.CadesXL || SignatureStandard == CadesSignatureStandard.CadesC || SignatureStandard == CadesSignatureStandard.CadesLT || SignatureStandard == CadesSignatureStandard.CadesA)
+                if (SignatureStandard == CadesSignatureStandard.CadesXL || SignatureStandard == CadesSignatureStandard.CadesLT || SignatureStandard == CadesSignatureStandard.CadesA)
                 {
                     #region Certificate values
                     try

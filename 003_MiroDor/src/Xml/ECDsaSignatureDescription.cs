@@ -60,7 +60,7 @@ namespace MiroDor.Xml
          DeformatterAlgorithm = typeof(XmlEcdsaSupport.EcdsaSignatureDeformatter).AssemblyQualifiedName;
       }
 
-      public override HashAlgorithm CreateDigest()
+      public override System.Security.Cryptography.HashAlgorithm CreateDigest()
       {
          // Any name other than SHA-384 or SHA-512, including a default HashAlgorithmName, falls
          // back to SHA-256.
