@@ -248,13 +248,13 @@ namespace P7SSigner
 
                 // CAdES is the default. Unknown or differently cased names keep it, and each later
                 // check overrides it only on an exact match.
-                signature.SignatureStandard = CadesSignatureStandard.CAdES;
-                if (settings.SignatureStandard == "CAdES") { signature.SignatureStandard = CadesSignatureStandard.CAdES; }
-                if (settings.SignatureStandard == "CMS") { signature.SignatureStandard = CadesSignatureStandard.CMS; }
-                if (settings.SignatureStandard == "CAdES-C") { signature.SignatureStandard = CadesSignatureStandard.CAdESC; }
+                signature.SignatureStandard = CadesSignatureStandard.CadesBes;
+                if (settings.SignatureStandard == "CAdES") { signature.SignatureStandard = CadesSignatureStandard.CadesBes; }
+                if (settings.SignatureStandard == "CMS") { signature.SignatureStandard = CadesSignatureStandard.Cms; }
+                if (settings.SignatureStandard == "CAdES-C") { signature.SignatureStandard = CadesSignatureStandard.CadesC; }
                 if (settings.SignatureStandard == "CAdES-XL")
                 {
-                    signature.SignatureStandard = CadesSignatureStandard.CAdESXL;
+                    signature.SignatureStandard = CadesSignatureStandard.CadesXL;
                 }
 
                 return signature;

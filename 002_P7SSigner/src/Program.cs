@@ -36,7 +36,7 @@ namespace P7SSigner
         /// A run counts as registered when the default flag is set, when the registration reports
         /// registered, or while the expiration date is still in the future.
         /// </summary>
-        static bool IsRegistered()
+        internal static bool IsRegistered()
         {
             if (Registration._IS_DEFAULT_REGISTERED_)
             {

@@ -53,6 +53,8 @@ issue signer "/CN=Test Signer/O=Security Tests" signer
 issue cosigner "/CN=Second Signer/O=Security Tests" signer
 issue expired "/CN=Expired Signer/O=Security Tests" signer 20200101000000Z 20210101000000Z
 issue tsa "/CN=Test TSA/O=Security Tests" tsa
+openssl x509 -in signer.crt -outform DER -out signer.cer
+openssl x509 -in cosigner.crt -outform DER -out cosigner.cer
 openssl ca -batch -config ca.cnf -cert ca.crt -keyfile ca.key -gencrl -out ca.crl.pem 2>/dev/null
 openssl crl -in ca.crl.pem -outform DER -out ca.crl
 touch done
