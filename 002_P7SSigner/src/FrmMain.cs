@@ -90,7 +90,9 @@ namespace P7SSigner
             labelStatus = AddRow("", new Label { AutoSize = true, MaximumSize = new Size(400, 0) }, null);
 
             comboBoxStore.SelectedIndexChanged += (s, e) => ListStoreCertificates();
-            foreach (Control control in new Control[] { comboBoxCertificateLocation, comboBoxStoreCertificate, textBoxPfxFile, textBoxPfxPassword, textBoxPkcs11Certificate })
+            comboBoxCertificateLocation.SelectedIndexChanged += (s, e) => ShowCertificateInfo();
+            comboBoxStoreCertificate.SelectedIndexChanged += (s, e) => ShowCertificateInfo();
+            foreach (Control control in new Control[] { textBoxPfxFile, textBoxPfxPassword, textBoxPkcs11Certificate })
                 control.TextChanged += (s, e) => ShowCertificateInfo();
         }
 
