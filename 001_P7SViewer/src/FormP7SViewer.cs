@@ -543,6 +543,7 @@ namespace P7SViewer
 			catch (Exception ex)
 			{
 				ButtonsEnableButtons(false);
+				buttonTimeStampInformation.Enabled = false;
 				MessageBox.Show("Digital signature verification error: " + 
 					ex.Message, StringEN.MessageBoxError, MessageBoxButtons.OK , MessageBoxIcon.Error);
 			}

@@ -50,7 +50,7 @@ namespace P7SSigner
                 string cspName = getCSPName(cert);
                 // The provider part is appended only when a name was found, so the text never ends
                 // with an empty label.
-                if (cspName != string.Empty)
+                if (!string.IsNullOrEmpty(cspName))
                 {
                     cspName = ", Certificate Service Provider: " + cspName;
                 }
@@ -175,7 +175,7 @@ namespace P7SSigner
                     {
                         // The PIN is set only when it is enabled and not empty. It goes into a
                         // static of the library, so it stays in effect for later signatures in the
-                        // same process.
+                        // same process until the caller clears it, as the window does.
                         MiroDor.Certificates.DigitalCertificate.SmartCardPin = settings.SmartCardPIN;
                     }
                 }
@@ -204,7 +204,7 @@ namespace P7SSigner
                     ExternalSignature pkcs11externalSignature = new ExternalSignature(settings.PKCS11DriverPath, settings.PKCS11Pin, settings.PKCS11SlotNumber);
                     pkcs11externalSignature.PKCS11SignatureCertificate = signature.DigitalSignatureCertificate;
                     // This is a static assignment. Every later signing in this process goes
-                    // through this provider until it is replaced.
+                    // through this provider until it is replaced or cleared, as the window does.
                     MiroDor.Certificates.DigitalCertificate.UseExternalSignatureProvider = pkcs11externalSignature;
                     
                 }

@@ -41,7 +41,7 @@ namespace Security.Tests
             return TestPki.Run("mono", arguments, BinDir, environment);
         }
 
-        private static string NewFolder()
+        internal static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "security-tests", Guid.NewGuid().ToString("N"))).FullName;
         }
@@ -77,13 +77,16 @@ namespace Security.Tests
         [Fact]
         public void SignsEveryFileOfAFolder()
         {
-            string source = NewFolder(), destination = NewFolder();
+            string parent = NewFolder(), source = Path.Combine(parent, "src"), destination = Path.Combine(parent, "dst");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            Directory.CreateDirectory(destination);
             File.WriteAllBytes(Path.Combine(source, "a.txt"), Document);
             File.WriteAllBytes(Path.Combine(source, "b.pdf"), Document);
-            Directory.CreateDirectory(Path.Combine(source, "sub"));
-            string configuration = WriteConfiguration(Path.Combine(NewFolder(), "c.xml"), PfxConfiguration("<FileFormat>P7M</FileFormat>"));
+            WriteConfiguration(Path.Combine(parent, "c.xml"), PfxConfiguration("<FileFormat>P7M</FileFormat>"));
 
-            Assert.Contains("signed succesfully", RunSigner(NewFolder(), source, destination, configuration));
+            // Relative paths, run from the folder that holds them, as a user types them.
+            var environment = new Dictionary<string, string> { { "MONO_IOMAP", "all" }, { "XDG_CONFIG_HOME", NewFolder() } };
+            Assert.Contains("signed succesfully", TestPki.Run("mono", "\"" + Path.Combine(BinDir, "P7SSigner.exe") + "\" src dst c.xml", parent, environment));
 
             Assert.Equal(new[] { "a.txt.p7m", "b.pdf.p7m" }, Directory.GetFiles(destination).Select(Path.GetFileName).OrderBy(n => n));
             foreach (string file in Directory.GetFiles(destination))

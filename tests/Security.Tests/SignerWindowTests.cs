@@ -39,6 +39,7 @@ namespace Security.Tests
                     Assert.Equal("SHA384", Field<ComboBox>(window, "comboBoxHash").Text);
                     Assert.Equal("PFX file", Field<ComboBox>(window, "comboBoxCertificateLocation").Text);
                     Assert.StartsWith("Current certificate was issued to: Test Signer", Field<Label>(window, "labelCertificateInfo").Text);
+                    Assert.DoesNotContain("Certificate Service Provider", Field<Label>(window, "labelCertificateInfo").Text);
 
                     Field<ComboBox>(window, "comboBoxStandard").Text = "CAdES";
                     Field<CheckBox>(window, "checkBoxDetached").Checked = true;
@@ -47,7 +48,26 @@ namespace Security.Tests
                     Field<TextBox>(window, "textBoxDestination").Text = input + ".p7s";
                     Call(window, "buttonSign_Click", null, EventArgs.Empty);
                     Assert.Equal("The file was signed.", Field<Label>(window, "labelStatus").Text);
+
+                    // On the token, then with a PFX file of another certificate: the token must not sign the second time.
+                    Environment.SetEnvironmentVariable("SOFTHSM2_CONF", TestPki.Run("sh", Path.Combine(TestPki.TestsDir, "data", "make-token.sh") + " " +
+                        SignerTests.NewFolder() + " " + Path.Combine(TestPki.Dir, "signer.key")).Trim());
+                    Field<ComboBox>(window, "comboBoxCertificateLocation").Text = "PKCS#11 device";
+                    Field<TextBox>(window, "textBoxPkcs11Driver").Text = SignerTests.SoftHsm;
+                    Field<TextBox>(window, "textBoxPkcs11Pin").Text = "1234";
+                    Field<TextBox>(window, "textBoxPkcs11Certificate").Text = Path.Combine(TestPki.Dir, "signer.cer");
+                    Field<TextBox>(window, "textBoxDestination").Text = input + ".token.p7s";
+                    Call(window, "buttonSign_Click", null, EventArgs.Empty);
+                    Field<ComboBox>(window, "comboBoxCertificateLocation").Text = "PFX file";
+                    Field<TextBox>(window, "textBoxPfxFile").Text = TestPki.PfxPath("cosigner");
+                    Field<TextBox>(window, "textBoxDestination").Text = input + ".pfx.p7s";
+                    Call(window, "buttonSign_Click", null, EventArgs.Empty);
+                    Assert.Equal("The file was signed.", Field<Label>(window, "labelStatus").Text);
                 }
+                Assert.True(new CadesVerify(File.ReadAllBytes(input + ".token.p7s"), document, TestPki.Serial).Signatures.Single().SignatureIsValid);
+                CadesSignatureInfo afterToken = new CadesVerify(File.ReadAllBytes(input + ".pfx.p7s"), document, TestPki.Serial).Signatures.Single();
+                Assert.Equal("Second Signer", afterToken.SignatureCertificate.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false));
+                Assert.True(afterToken.SignatureIsValid);
 
                 CadesVerify fromWindow = new CadesVerify(File.ReadAllBytes(input + ".p7s"), document, TestPki.Serial);
                 Assert.Equal(CadesSignatureStandard.CadesBes, fromWindow.SignatureStandard);

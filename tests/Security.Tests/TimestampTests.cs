@@ -282,6 +282,10 @@ namespace Security.Tests
                 Assert.StartsWith("Time Stamp Information: Time: ", dialog);
                 Assert.Contains("Time stamp authority: Test TSA", dialog);
                 Assert.Contains("Accuracy: 1 s 500 ms 0 µs", dialog);
+
+                string notASignature = TestPki.TempFile("notes.txt.p7s", Document);
+                Assert.Single(Dialogs.Answer(() => SignerWindowTests.Call(viewer, "ShowSignedFile", notASignature)));
+                Assert.False(SignerWindowTests.Field<System.Windows.Forms.Button>(viewer, "buttonTimeStampInformation").Enabled);
             }
         }
     }

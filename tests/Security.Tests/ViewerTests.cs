@@ -116,7 +116,7 @@ namespace Security.Tests
                 Assert.Contains("Issuer: ", certificate);
 
                 string about = Assert.Single(Dialogs.Answer(() => SignerWindowTests.Call(viewer, "buttonAbout_Click", null, EventArgs.Empty)));
-                Assert.StartsWith("About P7S Viewer: P7S Viewer\r\nVersion ", about);
+                Assert.Matches(@"^About P7S Viewer: P7S Viewer\r\nVersion [0-9.]+\r\n", about);
             }
         }
 
