@@ -43,7 +43,7 @@ namespace MiroDor
                         HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
             }
-            catch (FormatException)
+            catch (Exception)
             {
                 return false;
             }

@@ -101,13 +101,17 @@ namespace Security.Tests
             CadesSignature signature = NewSignature(CadesSignatureStandard.CadesBes);
             try
             {
-                signature.SetSignaturePolicyInformation("urn:oid:1.2.3.4.5", policyHash, "2.16.840.1.101.3.4.2.1", "http://127.0.0.1/policy.pdf");
-                SignerInformation signer = OnlySigner(signature.ApplyDigitalSignature(Document));
+                foreach (string url in new[] { "http://127.0.0.1/policy.pdf", "" })
+                {
+                    signature.SetSignaturePolicyInformation("urn:oid:1.2.3.4.5", policyHash, "2.16.840.1.101.3.4.2.1", url);
+                    SignerInformation signer = OnlySigner(signature.ApplyDigitalSignature(Document));
 
-                var attribute = signer.SignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15")];
-                SignaturePolicyId policy = SignaturePolicyId.GetInstance(attribute.AttrValues[0]);
-                Assert.Equal("1.2.3.4.5", policy.SigPolicyIdentifier.Id);
-                Assert.Equal(policyHash, policy.SigPolicyHash.GetHashValue());
+                    var attribute = signer.SignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15")];
+                    SignaturePolicyId policy = SignaturePolicyId.GetInstance(attribute.AttrValues[0]);
+                    Assert.Equal("1.2.3.4.5", policy.SigPolicyIdentifier.Id);
+                    Assert.Equal(policyHash, policy.SigPolicyHash.GetHashValue());
+                    Assert.Equal(url == "" ? 0 : 1, policy.GetSigPolicyQualifiers()?.Length ?? 0);
+                }
             }
             finally
             {
@@ -158,6 +162,8 @@ namespace Security.Tests
 
             Assert.StartsWith("Licensing error: ", Assert.Throws<ArgumentException>(() => new CadesSignature("")).Message);
             Assert.StartsWith("Licensing error: ", Assert.Throws<ArgumentException>(() => new CadesVerify(Document, null)).Message);
+            // A serial that does not verify, here with an empty signature part, runs in demo mode.
+            Assert.True(new CadesVerify(NewSignature(CadesSignatureStandard.CadesBes).ApplyDigitalSignature(Document), "ACME Corp:").Signatures.Single().SignatureIsValid);
 
             Assert.ThrowsAny<Exception>(() => new CadesVerify(TestPki.TempFile("notes.txt.p7s", Document), TestPki.Serial));
         }

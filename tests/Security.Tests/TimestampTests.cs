@@ -204,7 +204,9 @@ namespace Security.Tests
         [Fact]
         public void CadesXLCarriesCertificateAndRevocationValuesAndItsTimeStamp()
         {
-            byte[] cms = NewSignature(CadesSignatureStandard.CadesXL).ApplyDigitalSignature(Document);
+            CadesSignature signature = NewSignature(CadesSignatureStandard.CadesXL);
+            signature.TimeStamping.HashAlgorithm = MiroDor.HashAlgorithm.SHA512;
+            byte[] cms = signature.ApplyDigitalSignature(Document);
             Hashtable attributes = Unsigned(cms);
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(TestPki.Dir, "ca.crl")),
@@ -214,7 +216,21 @@ namespace Security.Tests
                 Org.BouncyCastle.Asn1.Ocsp.SingleResponse.GetInstance(ocsp.TbsResponseData.Responses[0]).CertId.SerialNumber.Value.ToString(16).ToUpperInvariant());
             Assert.Equal(new X509Certificate2(Path.Combine(TestPki.Dir, "ca.crt")).RawData,
                 CertificateValues.GetInstance(Value(attributes, "1.2.840.113549.1.9.16.2.23")).GetCertificates().Single().GetEncoded());
-            Assert.NotNull(Token(cms, "1.2.840.113549.1.9.16.2.25"));
+            // The CAdES-C time-stamp covers the signature value, then the type and values of the signature
+            // time-stamp, certificate references and revocation references.
+            using (MemoryStream covered = new MemoryStream())
+            {
+                covered.Write(CadesTests.OnlySigner(cms).GetSignature(), 0, CadesTests.OnlySigner(cms).GetSignature().Length);
+                foreach (string oid in new[] { "1.2.840.113549.1.9.16.2.14", "1.2.840.113549.1.9.16.2.21", "1.2.840.113549.1.9.16.2.22" })
+                    foreach (Asn1Encodable part in Asn1Sequence.GetInstance(attributes[new DerObjectIdentifier(oid)]))
+                    {
+                        byte[] encoded = part.GetEncoded();
+                        covered.Write(encoded, 0, encoded.Length);
+                    }
+                TimeStampToken escToken = Token(cms, "1.2.840.113549.1.9.16.2.25");
+                Assert.Equal("2.16.840.1.101.3.4.2.3", escToken.TimeStampInfo.MessageImprintAlgOid);
+                Assert.Equal(SHA512.Create().ComputeHash(covered.ToArray()), escToken.TimeStampInfo.GetMessageImprintDigest());
+            }
             Assert.Equal(CadesSignatureStandard.CadesXL, new CadesVerify(cms, TestPki.Serial).SignatureStandard);
         }
 

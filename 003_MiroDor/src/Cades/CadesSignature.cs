@@ -225,8 +225,7 @@ namespace MiroDor.Cades
             SigPolicyQualifierInfo spUri = null;
             if (!String.IsNullOrEmpty(policyUrl))
             {
-                // If no URL is given, spUri stays null and a null qualifier is passed in the array
-                // below.
+                // If no URL is given, spUri stays null and the policy carries no qualifiers.
                 spUri = new SigPolicyQualifierInfo(PkcsObjectIdentifiers.IdSpqEtsUri, new DerIA5String(policyUrl));
             }
             // This is written to a static field shared by every instance in the process. It
@@ -234,7 +233,7 @@ namespace MiroDor.Cades
             CmsSignedDataGenerator.SignerInf.spi = new Org.BouncyCastle.Asn1.Esf.SignaturePolicyIdentifier(new Org.BouncyCastle.Asn1.Esf.SignaturePolicyId
                 (DerObjectIdentifier.GetInstance(new DerObjectIdentifier(policyIdentifier.Replace("urn:oid:", ""))),
                 new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(policyDigestAlgorithm),
-                new DerOctetString(policyHash)), new SigPolicyQualifierInfo[] { spUri }));
+                new DerOctetString(policyHash)), spUri == null ? null : new SigPolicyQualifierInfo[] { spUri }));
         }
         private void DownloadChainRevocationInfo(X509Certificate2 signerCert)
         {
@@ -959,7 +958,7 @@ namespace MiroDor.Cades
                     {
                         try
                         {
-                            IDigest x = DigestUtilities.GetDigest("SHA256");
+                            IDigest x = DigestUtilities.GetDigest(new System.Security.Cryptography.Oid(TimeStamping.HashAlgorithm.ToString()).Value);
                             byte[] signature = signer.GetSignature();
                             byte[] signaturetimestamp = null;
                             byte[] certs = null;
@@ -983,15 +982,12 @@ namespace MiroDor.Cades
                             // Hash input order is signature value, then signature timestamp, then
                             // certificate references, then revocation references.
                             x.BlockUpdate(signature, 0, signature.Length);
-                            // Each attribute encoding is fed from offset 4, skipping a four-byte
-                            // prefix. This assumes every encoding has a long-form length with two
-                            // length bytes. If the signature timestamp, the certificate references
-                            // or the revocation references are missing, the null array throws
-                            // here, and the catch below leaves the signature without this
-                            // timestamp.
-                            x.BlockUpdate(signaturetimestamp, 4, signaturetimestamp.Length - 4);
-                            x.BlockUpdate(certs, 4, certs.Length - 4);
-                            x.BlockUpdate(revocation, 4, revocation.Length - 4);
+                            // Each attribute encoding is fed without its tag and length header.
+                            // If the signature timestamp, the certificate references or the
+                            // revocation references are missing, the null array throws here, and
+                            // the catch below leaves the signature without this timestamp.
+                            foreach (byte[] encoding in new[] { signaturetimestamp, certs, revocation })
+                                x.BlockUpdate(encoding, GetAsn1HeaderLength(encoding), encoding.Length - GetAsn1HeaderLength(encoding));
 
                             Asn1InputStream tempstream1 = new Asn1InputStream(new System.IO.MemoryStream(GetTimestampToken(DigestUtilities.DoFinal(x))));
 
