@@ -41,7 +41,7 @@ namespace Security.Tests
             return TestPki.Run("mono", arguments, BinDir, environment);
         }
 
-        internal static string NewFolder()
+        private static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "security-tests", Guid.NewGuid().ToString("N"))).FullName;
         }
@@ -111,7 +111,7 @@ namespace Security.Tests
         [Fact]
         public void SignsOnAPkcs11Token()
         {
-            string softHsmConfiguration = TestPki.Run("sh", Path.Combine(TestPki.TestsDir, "data", "make-token.sh") + " " + NewFolder() + " " + Path.Combine(TestPki.Dir, "signer.key")).Trim();
+            string softHsmConfiguration = MakeToken();
             string configuration = WriteConfiguration(Path.Combine(NewFolder(), "token.xml"), "<CertificateLocation>pkcs11</CertificateLocation><PKCS11DriverPath>" + SoftHsm +
                 "</PKCS11DriverPath><PKCS11Pin>1234</PKCS11Pin><PKCS11SlotNumber>0</PKCS11SlotNumber><PKCS11CertificateFile>" + Path.Combine(TestPki.Dir, "signer.cer") + "</PKCS11CertificateFile>");
             string input = TestPki.TempFile("minutes.txt", Document);
@@ -127,6 +127,14 @@ namespace Security.Tests
                 P7SSigner.Helper.TestPkcs11Connection(SoftHsm, 0, "1234", new X509Certificate2(Path.Combine(TestPki.Dir, "cosigner.cer")))).Message);
             Assert.Contains("Total number of slots", Assert.Throws<CryptographicException>(() =>
                 P7SSigner.Helper.TestPkcs11Connection(SoftHsm, 5, "1234", new X509Certificate2(Path.Combine(TestPki.Dir, "signer.cer")))).Message);
+        }
+
+        /// <summary>
+        /// A SoftHSM2 token holding the signer's key; returns its softhsm2.conf path.
+        /// </summary>
+        internal static string MakeToken()
+        {
+            return TestPki.Run("sh", Path.Combine(TestPki.TestsDir, "data", "make-token.sh") + " " + NewFolder() + " " + Path.Combine(TestPki.Dir, "signer.key")).Trim();
         }
 
         internal static readonly string SoftHsm = File.Exists("/usr/lib/softhsm/libsofthsm2.so") ? "/usr/lib/softhsm/libsofthsm2.so" : "/usr/lib/x86_64-linux-gnu/softhsm/libsofthsm2.so";

@@ -50,8 +50,7 @@ namespace Security.Tests
                     Assert.Equal("The file was signed.", Field<Label>(window, "labelStatus").Text);
 
                     // On the token, then with a PFX file of another certificate: the token must not sign the second time.
-                    Environment.SetEnvironmentVariable("SOFTHSM2_CONF", TestPki.Run("sh", Path.Combine(TestPki.TestsDir, "data", "make-token.sh") + " " +
-                        SignerTests.NewFolder() + " " + Path.Combine(TestPki.Dir, "signer.key")).Trim());
+                    Environment.SetEnvironmentVariable("SOFTHSM2_CONF", SignerTests.MakeToken());
                     Field<ComboBox>(window, "comboBoxCertificateLocation").Text = "PKCS#11 device";
                     Field<TextBox>(window, "textBoxPkcs11Driver").Text = SignerTests.SoftHsm;
                     Field<TextBox>(window, "textBoxPkcs11Pin").Text = "1234";

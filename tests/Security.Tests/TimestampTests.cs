@@ -220,7 +220,8 @@ namespace Security.Tests
             // time-stamp, certificate references and revocation references.
             using (MemoryStream covered = new MemoryStream())
             {
-                covered.Write(CadesTests.OnlySigner(cms).GetSignature(), 0, CadesTests.OnlySigner(cms).GetSignature().Length);
+                byte[] signatureValue = CadesTests.OnlySigner(cms).GetSignature();
+                covered.Write(signatureValue, 0, signatureValue.Length);
                 foreach (string oid in new[] { "1.2.840.113549.1.9.16.2.14", "1.2.840.113549.1.9.16.2.21", "1.2.840.113549.1.9.16.2.22" })
                     foreach (Asn1Encodable part in Asn1Sequence.GetInstance(attributes[new DerObjectIdentifier(oid)]))
                     {
