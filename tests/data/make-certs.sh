@@ -42,8 +42,13 @@ subjectKeyIdentifier = hash
 CNF
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj "/CN=Test CA/O=Security Tests" \
   -config ca.cnf -extensions ca_ext 2>/dev/null
+fullkey() { # Mono's certificate store drops a private key whose private exponent is shorter than the modulus
+  until openssl genrsa -out $1 2048 2>/dev/null && [ "$(openssl rsa -in $1 -text -noout |
+    awk '/^privateExponent:/{f=1;next} /^[a-z]/{f=0} f' | tr -d ' :\n' | sed 's/^00//' | wc -c)" -eq 512 ]; do :; done
+}
 issue() { # name subject extensions [startdate enddate]
-  openssl req -new -newkey rsa:2048 -nodes -keyout $1.key -out $1.csr -subj "$2" 2>/dev/null
+  fullkey $1.key
+  openssl req -new -key $1.key -out $1.csr -subj "$2" 2>/dev/null
   if [ -n "$4" ]; then dates="-startdate $4 -enddate $5"; else dates=""; fi
   openssl ca -batch -config ca.cnf -cert ca.crt -keyfile ca.key -extensions $3 $dates -in $1.csr -out $1.crt 2>/dev/null
   openssl pkcs12 -export -inkey $1.key -in $1.crt -out $1.pfx -passout pass:test \
