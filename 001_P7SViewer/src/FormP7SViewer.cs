@@ -467,8 +467,8 @@ namespace P7SViewer
 		{
 			try
 			{
-				AboutBox dlgAboutForm = new AboutBox();
-				dlgAboutForm.ShowDialog();
+				using (AboutBox dlgAboutForm = new AboutBox())
+					dlgAboutForm.ShowDialog();
 			}
 			catch(Exception ex)
 			{
@@ -638,13 +638,13 @@ namespace P7SViewer
 						{
 							lvi = listViewSignedFileProperties.Items.Add("Signature Time (Computer Time)");
 							lvi.ImageIndex = 25;
-							lvi.SubItems.Add(signer.SignatureTime.Add(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now)).ToString());
+							lvi.SubItems.Add(signer.SignatureTime.ToLocalTime().ToString());
 						}
 						else 
 						{
 							lvi = listViewSignedFileProperties.Items.Add("Signature Time (From Timestamp)");
 							lvi.ImageIndex = 25;
-							lvi.SubItems.Add(signer.TimestampInfo.SignatureTime.Add(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now)).ToString());
+							lvi.SubItems.Add(signer.TimestampInfo.SignatureTime.ToLocalTime().ToString());
 						}
 					}
 					else
@@ -788,6 +788,13 @@ namespace P7SViewer
 				if (!isValidPath(fileName))
 					fileName = StringEN.SignerStatusInformationUnknown;
 
+				// The shell would run a program instead of showing it: such a document is only saved.
+				if (Array.IndexOf(executableExtensions, Path.GetExtension(fileName.TrimEnd('.', ' ')).ToLowerInvariant()) >= 0)
+				{
+					MessageBox.Show(StringEN.openUnsignedProgramWarning, StringEN.MessageBoxWarning, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					return;
+				}
+
 				string fullPath = Path.GetTempPath() + fileName;
 
 				// Write temp file
@@ -804,6 +811,9 @@ namespace P7SViewer
 				try	{ GC.Collect(); } catch {}
 			}
 		}
+
+		private static readonly string[] executableExtensions = { ".exe", ".com", ".bat", ".cmd", ".scr", ".pif", ".cpl", ".msi", ".msc",
+			".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh", ".hta", ".lnk", ".ps1", ".jar", ".reg" };
 
 		private bool isValidPath(string path)
 		{
@@ -875,8 +885,8 @@ namespace P7SViewer
 
 		private void buttonTimeStampInformation_Click(object sender, System.EventArgs e)
 		{			
-			TimeStamp tsi = new TimeStamp(pv.Signatures[comboBoxSigners.SelectedIndex].TimestampInfo);
-			tsi.ShowDialog();
+			using (TimeStamp tsi = new TimeStamp(pv.Signatures[comboBoxSigners.SelectedIndex].TimestampInfo))
+				tsi.ShowDialog();
 		}
 		private void linkLabelBuy_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 		{			
@@ -892,8 +902,8 @@ namespace P7SViewer
 			// Register
 			try
 			{
-				FrmRegistration frmReg = new FrmRegistration();
-				frmReg.ShowDialog();
+				using (FrmRegistration frmReg = new FrmRegistration())
+					frmReg.ShowDialog();
 
 				checkRegistration();
 			}

@@ -15,6 +15,7 @@ namespace P7SViewer
         internal const string saveP7SUnsignedFileFilterAll = "All files (*.*)|*.*";
         internal const string saveP7SUnsignedFileFilterFileType = "File type ";
         internal const string saveP7SUnsignedFileTitle = "Save the unsigned file";
+        internal const string openUnsignedProgramWarning = "The signed document is a program, which is not opened here. Use Save Unsigned File to keep it.";
         internal const string smimeDialogWarning = "smime.p7s is the signature of an e-mail message: the signed content is the message itself, which this file does not hold.";
         internal const string listViewSignedFilePropertiesIssuer = "Issuer";
         internal const string listViewSignedFilePropertiesSubjectName = "Signed by";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Windows.Forms;
 using MiroDor.Cades;
@@ -93,6 +94,43 @@ namespace Security.Tests
 
                 dialogs.AddRange(Dialogs.Answer(() => SignerWindowTests.Call(viewer, "buttonOpenFile_Click", null, EventArgs.Empty)));
                 Assert.Equal(Document, File.ReadAllBytes(opened));
+            }
+
+            // A signed program is not handed to the shell, which would run it.
+            string program = Path.Combine(Path.GetTempPath(), "setup.exe");
+            File.Delete(program);
+            using (FormP7SViewer viewer = Open(TestPki.TempFile("setup.exe.p7s", File.ReadAllBytes(signed)), dialogs))
+            {
+                string warning = Assert.Single(Dialogs.Answer(() => SignerWindowTests.Call(viewer, "buttonOpenFile_Click", null, EventArgs.Empty)));
+                Assert.StartsWith("Warning: The signed document is a program", warning);
+                Assert.False(File.Exists(program));
+            }
+        }
+
+        [Fact]
+        public void ShowsTheSigningTimeInTheLocalTimeOfItsDate()
+        {
+            // Signed in the other daylight saving period than today's, in a zone that has one.
+            TimeZoneInfo berlin = TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin");
+            DateTime signed = new DateTime(DateTime.UtcNow.Year, berlin.IsDaylightSavingTime(DateTime.UtcNow) ? 1 : 7, 15, 10, 0, 0, DateTimeKind.Utc);
+            SignedCms cms = new SignedCms(new ContentInfo(Document));
+            CmsSigner signer = new CmsSigner(TestPki.Load("signer"));
+            signer.SignedAttributes.Add(new Pkcs9SigningTime(signed));
+            cms.ComputeSignature(signer);
+
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+                TimeZoneInfo.ClearCachedData();
+                List<string> dialogs = new List<string>();
+                using (FormP7SViewer viewer = Open(TestPki.TempFile("report.pdf.p7s", cms.Encode()), dialogs))
+                    Assert.Equal(TimeZoneInfo.ConvertTimeFromUtc(signed, berlin).ToString(), Details(viewer)["Signature Time (Computer Time)"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
 
