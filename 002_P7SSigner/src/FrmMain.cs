@@ -294,9 +294,6 @@ namespace P7SSigner
                     return;
                 }
                 SaveSettings();
-                // A window signs many times in one process: the last signing's token or PIN must not carry over.
-                MiroDor.Certificates.DigitalCertificate.UseExternalSignatureProvider = null;
-                MiroDor.Certificates.DigitalCertificate.SmartCardPin = null;
                 MiroDor.Cades.CadesSignature signature = Helper.BuilSignatureObject();
                 if (Directory.Exists(textBoxSource.Text))
                 {

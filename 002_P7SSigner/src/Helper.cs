@@ -33,8 +33,7 @@ namespace P7SSigner
             string s_CSPName = string.Empty;
             try
             {
-                System.Security.Cryptography.RSACryptoServiceProvider csp = new System.Security.Cryptography.RSACryptoServiceProvider();
-                csp = cert.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider;
+                System.Security.Cryptography.RSACryptoServiceProvider csp = cert.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider;
                 s_CSPName = csp.CspKeyContainerInfo.ProviderName;
             }
             catch { }
@@ -162,6 +161,10 @@ namespace P7SSigner
             {
                 //Create new CadesSignature object
                 CadesSignature signature = new CadesSignature(doNotSignSignedFile);
+                // The token provider and the PIN are statics of the library: an earlier configuration's
+                // must not sign for this one.
+                MiroDor.Certificates.DigitalCertificate.UseExternalSignatureProvider = null;
+                MiroDor.Certificates.DigitalCertificate.SmartCardPin = null;
 
                 //Create settings object by default settings file
                 Settings settings = new Settings(configurationFile);
@@ -175,7 +178,7 @@ namespace P7SSigner
                     {
                         // The PIN is set only when it is enabled and not empty. It goes into a
                         // static of the library, so it stays in effect for later signatures in the
-                        // same process until the caller clears it, as the window does.
+                        // same process until the next configuration is built.
                         MiroDor.Certificates.DigitalCertificate.SmartCardPin = settings.SmartCardPIN;
                     }
                 }
@@ -204,7 +207,7 @@ namespace P7SSigner
                     ExternalSignature pkcs11externalSignature = new ExternalSignature(settings.PKCS11DriverPath, settings.PKCS11Pin, settings.PKCS11SlotNumber);
                     pkcs11externalSignature.PKCS11SignatureCertificate = signature.DigitalSignatureCertificate;
                     // This is a static assignment. Every later signing in this process goes
-                    // through this provider until it is replaced or cleared, as the window does.
+                    // through this provider until the next configuration is built.
                     MiroDor.Certificates.DigitalCertificate.UseExternalSignatureProvider = pkcs11externalSignature;
                     
                 }
