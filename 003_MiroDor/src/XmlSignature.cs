@@ -55,7 +55,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 return nodeList.Count;
             }
@@ -77,7 +77,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 return nodeList.Count;
             }
@@ -104,7 +104,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -136,7 +136,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -173,7 +173,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -202,7 +202,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -238,7 +238,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -252,7 +252,10 @@ namespace MiroDor
 
                 signedXml.LoadXml((XmlElement)nodeList[0]); // read signature and certificate
 
-                return signedXml.CheckSignature();
+                // The signature must hold for the certificate it carries (the one GetDigitalSignatureCertificate
+                // returns), not for any key it names; without a certificate, for its key value.
+                XmlNodeList certificates = signedXml.Signature.KeyInfo.GetXml().GetElementsByTagName("X509Certificate");
+                return certificates.Count > 0 ? signedXml.CheckSignature(new X509Certificate2(Convert.FromBase64String(certificates[0].InnerText)), true) : signedXml.CheckSignature();
             }
             catch
             {
@@ -274,7 +277,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature"); // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -288,7 +291,10 @@ namespace MiroDor
 
                 signedXml.LoadXml((XmlElement)nodeList[0]); // read signature and certificate
 
-                return signedXml.CheckSignature();
+                // The signature must hold for the certificate it carries (the one GetDigitalSignatureCertificate
+                // returns), not for any key it names; without a certificate, for its key value.
+                XmlNodeList certificates = signedXml.Signature.KeyInfo.GetXml().GetElementsByTagName("X509Certificate");
+                return certificates.Count > 0 ? signedXml.CheckSignature(new X509Certificate2(Convert.FromBase64String(certificates[0].InnerText)), true) : signedXml.CheckSignature();
             }
             catch
             {
@@ -315,7 +321,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature");                   // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);                   // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -351,7 +357,7 @@ namespace MiroDor
                 doc.Load(inputFile);
 
                 var signedXml = new SignedXml(doc);
-                var nodeList = doc.GetElementsByTagName("Signature");                   // get number of Signature tags
+                var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);                   // get number of Signature tags
 
                 if (nodeList.Count <= 0)
                 {
@@ -375,6 +381,8 @@ namespace MiroDor
 
         public void ApplyDigitalSignature(string inputFile, string outputFile)
         {
+            // An output file that is already there (the input itself, say) is the user's: an error never deletes it.
+            bool outputExisted = File.Exists(outputFile);
             try
             {
                 if (!File.Exists(inputFile))
@@ -398,7 +406,8 @@ namespace MiroDor
             {
                 try
                 {
-                    File.Delete(outputFile);
+                    if (!outputExisted)
+                        File.Delete(outputFile);
                 }
                 catch
                 {
@@ -429,20 +438,21 @@ namespace MiroDor
 
                 DigitalCertificate.LogOnEToken(DigitalSignatureCertificate);
 
-                var dsaKey = new DSACryptoServiceProvider();
-                var rsaKey = new RSACryptoServiceProvider();
+                // Without a private key nothing signs: SignedXml then refuses to compute the signature.
+                DSA dsaKey = null;
+                RSA rsaKey = null;
                 string keyAlgorithm = new Oid(DigitalSignatureCertificate.GetKeyAlgorithm()).FriendlyName;
 
                 if (DigitalSignatureCertificate.HasPrivateKey)
                 {
                     if (keyAlgorithm == "DSA")
                     {
-                        dsaKey = DigitalSignatureCertificate.PrivateKey as DSACryptoServiceProvider;
+                        dsaKey = DigitalSignatureCertificate.GetDSAPrivateKey();
                     }
                 
                     if (keyAlgorithm == "RSA")
                     {
-                        rsaKey = DigitalSignatureCertificate.PrivateKey as RSACryptoServiceProvider;
+                        rsaKey = DigitalSignatureCertificate.GetRSAPrivateKey();
                     }
 
                     if (keyAlgorithm != "DSA" && keyAlgorithm != "RSA")
@@ -545,20 +555,21 @@ namespace MiroDor
 
                 DigitalCertificate.LogOnEToken(DigitalSignatureCertificate);
 
-                var dsaKey = new DSACryptoServiceProvider();
-                var rsaKey = new RSACryptoServiceProvider();
+                // Without a private key nothing signs: SignedXml then refuses to compute the signature.
+                DSA dsaKey = null;
+                RSA rsaKey = null;
                 string keyAlgorithm = new Oid(DigitalSignatureCertificate.GetKeyAlgorithm()).FriendlyName;
 
                 if (DigitalSignatureCertificate.HasPrivateKey)
                 {
                     if (keyAlgorithm == "DSA")
                     {
-                        dsaKey = DigitalSignatureCertificate.PrivateKey as DSACryptoServiceProvider;
+                        dsaKey = DigitalSignatureCertificate.GetDSAPrivateKey();
                     }
 
                     if (keyAlgorithm == "RSA")
                     {
-                        rsaKey = DigitalSignatureCertificate.PrivateKey as RSACryptoServiceProvider;
+                        rsaKey = DigitalSignatureCertificate.GetRSAPrivateKey();
                     }
 
                     if (keyAlgorithm != "DSA" && keyAlgorithm != "RSA")

@@ -99,24 +99,21 @@ namespace Security.Tests
         {
             byte[] policyHash = new byte[32];
             CadesSignature signature = NewSignature(CadesSignatureStandard.CadesBes);
-            try
+            foreach (string url in new[] { "http://127.0.0.1/policy.pdf", "" })
             {
-                foreach (string url in new[] { "http://127.0.0.1/policy.pdf", "" })
-                {
-                    signature.SetSignaturePolicyInformation("urn:oid:1.2.3.4.5", policyHash, "2.16.840.1.101.3.4.2.1", url);
-                    SignerInformation signer = OnlySigner(signature.ApplyDigitalSignature(Document));
+                signature.SetSignaturePolicyInformation("urn:oid:1.2.3.4.5", policyHash, "2.16.840.1.101.3.4.2.1", url);
+                SignerInformation signer = OnlySigner(signature.ApplyDigitalSignature(Document));
 
-                    var attribute = signer.SignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15")];
-                    SignaturePolicyId policy = SignaturePolicyId.GetInstance(attribute.AttrValues[0]);
-                    Assert.Equal("1.2.3.4.5", policy.SigPolicyIdentifier.Id);
-                    Assert.Equal(policyHash, policy.SigPolicyHash.GetHashValue());
-                    Assert.Equal(url == "" ? 0 : 1, policy.GetSigPolicyQualifiers()?.Length ?? 0);
-                }
+                var attribute = signer.SignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15")];
+                SignaturePolicyId policy = SignaturePolicyId.GetInstance(attribute.AttrValues[0]);
+                Assert.Equal("1.2.3.4.5", policy.SigPolicyIdentifier.Id);
+                Assert.Equal(policyHash, policy.SigPolicyHash.GetHashValue());
+                Assert.Equal(url == "" ? 0 : 1, policy.GetSigPolicyQualifiers()?.Length ?? 0);
             }
-            finally
-            {
-                MiroDor.Cades.CmsSignedDataGenerator.SignerInf.spi = null;
-            }
+
+            // The policy is the instance's own: another signature object adds none.
+            SignerInformation other = OnlySigner(NewSignature(CadesSignatureStandard.CadesBes).ApplyDigitalSignature(Document));
+            Assert.Null(other.SignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.15")]);
         }
 
         [Fact]

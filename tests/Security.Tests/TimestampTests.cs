@@ -29,10 +29,12 @@ namespace Security.Tests
         private readonly List<Process> revocation = new List<Process>();
         private readonly List<Process> timeStamping = new List<Process>();
         private readonly string caThumbprint = new X509Certificate2(Path.Combine(TestPki.Dir, "ca.crt")).Thumbprint;
+        private readonly string subCaThumbprint = new X509Certificate2(Path.Combine(TestPki.Dir, "sub.crt")).Thumbprint;
 
         public LoopbackServices()
         {
             TestPki.Run("certmgr", "-add -c Trust " + Path.Combine(TestPki.Dir, "ca.crt"));
+            TestPki.Run("certmgr", "-add -c CA " + Path.Combine(TestPki.Dir, "sub.crt"));
             string tsa = Path.Combine(TestPki.TestsDir, "..", "stubs", "tsa_server.py") + " {0} " + Path.Combine(TestPki.Dir, "tsa.crt") + " " + Path.Combine(TestPki.Dir, "tsa.key");
             timeStamping.Add(Start("python3", string.Format(tsa, Tsa.Port), Tsa.Port));
             timeStamping.Add(Start("python3", string.Format(tsa, AuthenticatedTsa.Port) + " tsa secret", AuthenticatedTsa.Port));
@@ -94,6 +96,7 @@ namespace Security.Tests
             Stop(revocation);
             Stop(timeStamping);
             TestPki.Run("certmgr", "-del -c Trust " + caThumbprint);
+            TestPki.Run("certmgr", "-del -c CA " + subCaThumbprint);
         }
     }
 
@@ -195,10 +198,19 @@ namespace Security.Tests
             OtherCertID certificate = CompleteCertificateRefs.GetInstance(Value(attributes, "1.2.840.113549.1.9.16.2.21")).GetOtherCertIDs().Single();
             byte[] caCertificate = new X509Certificate2(Path.Combine(TestPki.Dir, "ca.crt")).RawData;
             Assert.Equal(SHA256.Create().ComputeHash(caCertificate), certificate.OtherCertHash.GetHashValue());
+            Assert.Equal("2.16.840.1.101.3.4.2.1", certificate.OtherCertHash.HashAlgorithm.Algorithm.Id);
 
             CrlValidatedID crl = CompleteRevocationRefs.GetInstance(Value(attributes, "1.2.840.113549.1.9.16.2.22")).GetCrlOcspRefs().Single().CrlIDs.GetCrls().Single();
             Assert.Equal(SHA256.Create().ComputeHash(File.ReadAllBytes(Path.Combine(TestPki.Dir, "ca.crl"))), crl.CrlHash.GetHashValue());
+            Assert.Equal("2.16.840.1.101.3.4.2.1", crl.CrlHash.HashAlgorithm.Algorithm.Id);
             Assert.Null(attributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.24")]);
+
+            // Under an intermediate CA: the intermediate and the CA, each named by its issuer, the CA.
+            Hashtable chained = Unsigned(CadesTests.NewSignature(CadesSignatureStandard.CadesC, "subsigner").ApplyDigitalSignature(Document));
+            OtherCertID[] references = CompleteCertificateRefs.GetInstance(Value(chained, "1.2.840.113549.1.9.16.2.21")).GetOtherCertIDs();
+            Assert.Equal(2, references.Length);
+            foreach (OtherCertID reference in references)
+                Assert.Equal(new X509Certificate2(caCertificate).SubjectName.Name, new X500DistinguishedName(reference.IssuerSerial.Issuer.GetNames().Single().Name.ToAsn1Object().GetEncoded()).Name);
         }
 
         [Fact]

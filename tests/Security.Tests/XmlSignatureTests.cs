@@ -47,6 +47,15 @@ namespace Security.Tests
             Assert.False(signature.VerifyDigitalSignature(signedFile));
         }
 
+        [Fact]
+        public void ACertificateWithoutItsPrivateKeySignsNothing()
+        {
+            XmlSignature noKey = new XmlSignature(TestPki.Serial) { DigitalSignatureCertificate = new X509Certificate2(Path.Combine(TestPki.Dir, "signer.cer")) };
+            string output = Path.Combine(TestPki.Dir, "unsigned.xml");
+            Assert.ThrowsAny<CryptographicException>(() => noKey.ApplyDigitalSignature(TestPki.TempFile("invoice.xml", Encoding.UTF8.GetBytes(Invoice)), output));
+            Assert.False(File.Exists(output));
+        }
+
         [Theory]
         [InlineData(XmlSignatureType.Default, "http://www.w3.org/TR/2001/REC-xml-c14n-20010315")]
         [InlineData(XmlSignatureType.DefaultWithComments, "http://www.w3.org/TR/2001/REC-xml-c14n-20010315#WithComments")]
@@ -88,6 +97,16 @@ namespace Security.Tests
 
             Assert.Equal(1, signature.GetNumberOfSignatures(signedFile));
             Assert.Equal(0, signature.GetNumberOfSignatures(new MemoryStream(Encoding.UTF8.GetBytes(Invoice))));
+
+            // Only XML signatures count: a document's own Signature element is content, and a prefixed one is a signature.
+            string form = TestPki.TempFile("form.xml", Encoding.UTF8.GetBytes("<Form><Signature>J. Smith</Signature></Form>"));
+            string signedForm = Path.Combine(TestPki.Dir, "form.signed.xml");
+            signature.ApplyDigitalSignature(form, signedForm);
+            Assert.Equal(1, signature.GetNumberOfSignatures(signedForm));
+            Assert.True(signature.VerifyDigitalSignature(signedForm));
+            string prefixed = TestPki.TempFile("prefixed.xml", Encoding.UTF8.GetBytes(File.ReadAllText(signedFile)
+                .Replace("<Signature xmlns=\"", "<ds:Signature xmlns:ds=\"").Replace("</Signature>", "</ds:Signature>")));
+            Assert.Equal(1, signature.GetNumberOfSignatures(prefixed));
             Assert.Equal(TestPki.Load("signer").Thumbprint, signature.GetDigitalSignatureCertificate(signedFile).Thumbprint);
             Assert.Equal(TestPki.Load("signer").Thumbprint, signature.GetDigitalSignatureCertificate(File.OpenRead(signedFile)).Thumbprint);
             Assert.Equal("RSA-SHA256", signature.GetSignatureAlgorithm(signedFile));
@@ -105,7 +124,10 @@ namespace Security.Tests
             string resigned = TestPki.TempFile("resigned.xml", Encoding.UTF8.GetBytes("<old />"));
             Assert.Equal("The XML document is already signed; only one digital signature is allowed.",
                 Assert.Throws<CryptographicException>(() => signature.ApplyDigitalSignature(signedFile, resigned)).Message);
-            Assert.False(File.Exists(resigned));
+            Assert.Equal("<old />", File.ReadAllText(resigned));
+            // Signed in place: the error leaves the signed input as it was.
+            Assert.Throws<CryptographicException>(() => signature.ApplyDigitalSignature(signedFile, signedFile));
+            Assert.True(signature.VerifyDigitalSignature(signedFile));
 
             XmlDocument twice = new XmlDocument();
             twice.Load(signedFile);

@@ -110,6 +110,8 @@ namespace MiroDor.Asic
 		/// <param name="outputContainer">The file path of the output container.</param>
 		public void CreateContainer(string[] dataFiles, string outputContainer)
 		{
+			// The data file that the output names, if any: an error must not delete it.
+			string dataFileAsOutput = null;
 			try
 			{
 				if ((dataFiles == null) || (dataFiles.Length == 0))
@@ -127,6 +129,7 @@ namespace MiroDor.Asic
 					// a file while it is still being read.
 					if (XmlSignatureHelper.IsSameFile(dataFile, outputContainer))
 					{
+						dataFileAsOutput = dataFile;
 						throw new ArgumentException("The output container must be different from the signed files.");
 					}
 					// Only the file name is kept, so two inputs with the same name in different
@@ -137,9 +140,9 @@ namespace MiroDor.Asic
 			}
 			catch
 			{
-				// The first argument is null because no input container exists here; every input
-				// is a separate data file.
-				XmlSignatureHelper.DeleteOutputAfterError(null, outputContainer);
+				// No input container exists here: the data file that the output names, if any, is
+				// the input that the output must not be deleted as.
+				XmlSignatureHelper.DeleteOutputAfterError(dataFileAsOutput, outputContainer);
 				throw;
 			}
 			finally

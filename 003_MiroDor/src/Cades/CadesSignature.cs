@@ -81,6 +81,10 @@ namespace MiroDor.Cades
         #region Private members
 
         private List<byte[]> CRLRevocationInfo;
+        /// <summary>
+        /// Signature policy set by SetSignaturePolicyInformation; null adds none.
+        /// </summary>
+        private Org.BouncyCastle.Asn1.Esf.SignaturePolicyIdentifier signaturePolicy;
         private List<byte[]> OCSPRevocationInfo;
         private bool crlIsDownloaded;
         /// <summary>
@@ -228,9 +232,8 @@ namespace MiroDor.Cades
                 // If no URL is given, spUri stays null and the policy carries no qualifiers.
                 spUri = new SigPolicyQualifierInfo(PkcsObjectIdentifiers.IdSpqEtsUri, new DerIA5String(policyUrl));
             }
-            // This is written to a static field shared by every instance in the process. It
-            // applies to every later signature that uses that field.
-            CmsSignedDataGenerator.SignerInf.spi = new Org.BouncyCastle.Asn1.Esf.SignaturePolicyIdentifier(new Org.BouncyCastle.Asn1.Esf.SignaturePolicyId
+            // It applies to the later CAdES signatures of this instance.
+            signaturePolicy = new Org.BouncyCastle.Asn1.Esf.SignaturePolicyIdentifier(new Org.BouncyCastle.Asn1.Esf.SignaturePolicyId
                 (DerObjectIdentifier.GetInstance(new DerObjectIdentifier(policyIdentifier.Replace("urn:oid:", ""))),
                 new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(policyDigestAlgorithm),
                 new DerOctetString(policyHash)), spUri == null ? null : new SigPolicyQualifierInfo[] { spUri }));
@@ -539,6 +542,7 @@ namespace MiroDor.Cades
                 IX509Store x509Certs = X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(collectionList));
 
                 CmsSignedDataGenerator generator = new CmsSignedDataGenerator();
+                generator.SignaturePolicy = signaturePolicy;
                 generator.AddCertificates(x509Certs);
 
                 // SHA-1 is the fallback when HashAlgorithm matches none of the four values below.
@@ -787,9 +791,10 @@ namespace MiroDor.Cades
                         if (chain == null)
                         {
                             // The hash algorithm here is always SHA-256, whatever HashAlgorithm is
-                            // set.
-                            OtherHash otherHash = new OtherHash(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), cert.GetEncoded()));
-                            IssuerSerial issuerSerial = new IssuerSerial(new GeneralNames(new GeneralName(cert.SubjectDN)), new DerInteger(cert.SerialNumber));
+                            // set, so it is named: a bare hash value means SHA-1.
+                            OtherHash otherHash = new OtherHash(new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")),
+                                new DerOctetString(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), cert.GetEncoded()))));
+                            IssuerSerial issuerSerial = new IssuerSerial(new GeneralNames(new GeneralName(cert.IssuerDN)), new DerInteger(cert.SerialNumber));
                             OtherCertID o = new OtherCertID(otherHash, issuerSerial);
                             otherCertID.Add(o);
                         }
@@ -807,8 +812,9 @@ namespace MiroDor.Cades
                             foreach (X509Certificate2 cert1 in certificatesInChain)
                             {
                                 Org.BouncyCastle.X509.X509Certificate cert2 = parser.ReadCertificate(cert1.RawData);
-                                OtherHash otherHash = new OtherHash(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), cert2.GetEncoded()));
-                                IssuerSerial issuerSerial = new IssuerSerial(new GeneralNames(new GeneralName(cert2.SubjectDN)), new DerInteger(cert2.SerialNumber));
+                                OtherHash otherHash = new OtherHash(new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")),
+                                    new DerOctetString(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), cert2.GetEncoded()))));
+                                IssuerSerial issuerSerial = new IssuerSerial(new GeneralNames(new GeneralName(cert2.IssuerDN)), new DerInteger(cert2.SerialNumber));
                                 OtherCertID o = new OtherCertID(otherHash, issuerSerial);
                                 otherCertID.Add(o);
                             }
@@ -838,7 +844,8 @@ namespace MiroDor.Cades
                                 X509Crl x509Crl = new X509Crl(CertificateList.GetInstance(Asn1Object.FromByteArray(item)));
                                 CrlIdentifier crlIdentifier = new CrlIdentifier(x509Crl.IssuerDN, x509Crl.ThisUpdate);
                                 byte[] hash = DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), item);
-                                CrlListID crlListID = new CrlListID(new List<CrlValidatedID>() { new CrlValidatedID(new OtherHash(hash), crlIdentifier) });
+                                CrlListID crlListID = new CrlListID(new List<CrlValidatedID>() { new CrlValidatedID(new OtherHash(new OtherHashAlgAndValue(
+                                    new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), new DerOctetString(hash))), crlIdentifier) });
                                 crlOcspRefs.Add(new CrlOcspRef(crlListID, null, null));
                             }
                             var a = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.22"), new DerSet(new CompleteRevocationRefs(crlOcspRefs.ToArray()).ToAsn1Object()));

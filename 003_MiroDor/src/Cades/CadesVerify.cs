@@ -189,6 +189,8 @@ namespace MiroDor.Cades
 			{
 				//Maybe its not a detached PKCS#7, or a very simple signature. Some wrongly implement this.
 				CmsProcessableByteArray cmsProcByteArray = new CmsProcessableByteArray(signedArray);
+				// Nothing was read: the parse error is the cause to report.
+				throw;
 			}
 
 			try

@@ -2,7 +2,7 @@
 // class of the same name in MiroDor.Cades is found first by CadesSignature: it signs with the
 // private key of an X509Certificate2 (or through DigitalCertificate.UseExternalSignatureProvider
 // when one is set, as for a PKCS#11 token) and adds the CAdES signed attributes
-// (signing-certificate-v2 and the signature policy set by SetSignaturePolicyInformation).
+// (signing-certificate-v2 and the signature policy that CadesSignature hands to it).
 using System;
 using System.Collections;
 using System.IO;
@@ -26,15 +26,9 @@ namespace MiroDor.Cades
     public class CmsSignedDataGenerator : Org.BouncyCastle.Cms.CmsSignedDataGenerator
     {
         /// <summary>
-        /// Signer settings shared by every generator of the process.
+        /// Signature policy added to CAdES signatures; null adds none.
         /// </summary>
-        public static class SignerInf
-        {
-            /// <summary>
-            /// Signature policy added to CAdES signatures; null adds none.
-            /// </summary>
-            public static Org.BouncyCastle.Asn1.Esf.SignaturePolicyIdentifier spi;
-        }
+        public Org.BouncyCastle.Asn1.Esf.SignaturePolicyIdentifier SignaturePolicy { get; set; }
 
         private BcX509Certificate signerCertificate;
         private string digestOid;
@@ -67,8 +61,8 @@ namespace MiroDor.Cades
                 byte[] certificateHash = DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier(digestOid)), signerCertificate.GetEncoded());
                 EssCertIDv2 essCertId = new EssCertIDv2(new AlgorithmIdentifier(new DerObjectIdentifier(digestOid)), certificateHash, issuerSerial);
                 AddAttribute(signedAttributes, PkcsObjectIdentifiers.IdAASigningCertificateV2, new SigningCertificateV2(new[] { essCertId }));
-                if (SignerInf.spi != null)
-                    AddAttribute(signedAttributes, PkcsObjectIdentifiers.IdAAEtsSigPolicyID, SignerInf.spi);
+                if (SignaturePolicy != null)
+                    AddAttribute(signedAttributes, PkcsObjectIdentifiers.IdAAEtsSigPolicyID, SignaturePolicy);
             }
             if (addDocumentAttributes && !string.IsNullOrEmpty(documentName))
                 AddAttribute(signedAttributes, new DerObjectIdentifier("1.3.6.1.4.1.311.88.2.1"), new DerOctetString(Encoding.Unicode.GetBytes(documentName + "\0")));

@@ -34,7 +34,8 @@ namespace MiroDor.Certificates
         {
             IntPtr provider = IntPtr.Zero;
             Check(CryptAcquireContext(ref provider, keyContainer.KeyContainerName, keyContainer.ProviderName, keyContainer.ProviderType, CRYPT_SILENT));
-            Check(CryptSetProvParam(provider, PP_KEYEXCHANGE_PIN, Encoding.ASCII.GetBytes(pin), 0));
+            // The PIN is read as a NUL-terminated ASCII string.
+            Check(CryptSetProvParam(provider, PP_KEYEXCHANGE_PIN, Encoding.ASCII.GetBytes(pin + "\0"), 0));
             Check(CertSetCertificateContextProperty(certificate.Handle, CERT_KEY_PROV_HANDLE_PROP_ID, 0, provider));
         }
 

@@ -52,8 +52,8 @@ internal static class X509Certificate2Extension
                     var rsaLegacy = certificate.PrivateKey as RSACryptoServiceProvider;
                     var providerHandle = IntPtr.Zero;
 
-                    // The legacy provider receives the PIN as ASCII with no terminator appended.
-                    var pinBuffer = Encoding.ASCII.GetBytes(pin);
+                    // The legacy provider reads the PIN as a NUL-terminated ASCII string.
+                    var pinBuffer = Encoding.ASCII.GetBytes(pin + "\0");
                     // The Silent flag stops the provider from showing any UI of its own.
                     SafeNativeMethods.Execute(() => SafeNativeMethods.CryptAcquireContext(ref providerHandle, rsaLegacy.CspKeyContainerInfo.KeyContainerName,
                         rsaLegacy.CspKeyContainerInfo.ProviderName, rsaLegacy.CspKeyContainerInfo.ProviderType, SafeNativeMethods.CryptContextFlags.Silent));

@@ -642,9 +642,10 @@ namespace MiroDor.Xml
 		// The comment nodes are not part of the referenced data
 		private static void RemoveComments(XmlDocument document)
 		{
-			// The node list is built first, so removing nodes during the loop is allowed.
-			foreach (XmlNode node in document.SelectNodes("//comment()"))
-				node.ParentNode.RemoveChild(node);
+			// The node list is evaluated lazily; Count reads it whole before any node is removed.
+			XmlNodeList comments = document.SelectNodes("//comment()");
+			for (int i = comments.Count - 1; i >= 0; i--)
+				comments[i].ParentNode.RemoveChild(comments[i]);
 		}
 
 		private static XmlElement GetChild(XmlElement parent, string localName, string namespaceUrl)

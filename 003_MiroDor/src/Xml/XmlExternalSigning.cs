@@ -87,6 +87,7 @@ namespace MiroDor.Xml
 			// to SHA-256.
 			if (signatureMethod.EndsWith("sha512", StringComparison.Ordinal)) return HashAlgorithm.SHA512;
 			if (signatureMethod.EndsWith("sha384", StringComparison.Ordinal)) return HashAlgorithm.SHA384;
+			if (signatureMethod.EndsWith("sha1", StringComparison.Ordinal)) return HashAlgorithm.SHA1;
 			return HashAlgorithm.SHA256;
 		}
 
