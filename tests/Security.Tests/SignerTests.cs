@@ -13,7 +13,7 @@ namespace Security.Tests
     public class SignerTests
     {
         private static readonly byte[] Document = Encoding.UTF8.GetBytes("Minutes of the meeting.");
-        private static readonly string BinDir = Path.Combine(TestPki.TestsDir, "..", "002_P7SSigner", "bin",
+        private static readonly string BinDir = Path.Combine(TestPki.TestsDir, "..", "P7SSigner", "bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
 
         internal static string PfxConfiguration(string extra = "")
