@@ -144,7 +144,7 @@ namespace P7SViewer
 			}
 		}
 
-		private void ButtonsEnableButtons(bool enabled)
+		private void EnableButtons(bool enabled)
 		{
 			buttonOpenUnsignedFile.Enabled = enabled;
 			buttonSaveUnsignedFile.Enabled = enabled;			
@@ -519,8 +519,8 @@ namespace P7SViewer
 					);
 
 				// For every signer add to the comobobox
-				ButtonsEnableButtons(true);
-				if (pv.Signatures.Count == 0 )
+				EnableButtons(true);
+				if (cadesVerify.Signatures.Count == 0 )
 				{
 					comboBoxSigners.Items.Add("Unknown");
 
@@ -530,7 +530,7 @@ namespace P7SViewer
 				}				
 				else
 				{
-					foreach (CadesSignatureInfo s in pv.Signatures)
+					foreach (CadesSignatureInfo s in cadesVerify.Signatures)
 					{						
 						comboBoxSigners.Items.Add(
 							s.SignatureCertificate.GetNameInfo(X509NameType.SimpleName, false));
@@ -542,7 +542,7 @@ namespace P7SViewer
 			}
 			catch (Exception ex)
 			{
-				ButtonsEnableButtons(false);
+				EnableButtons(false);
 				buttonTimeStampInformation.Enabled = false;
 				MessageBox.Show("Digital signature verification error: " + 
 					ex.Message, StringEN.MessageBoxError, MessageBoxButtons.OK , MessageBoxIcon.Error);
@@ -610,13 +610,13 @@ namespace P7SViewer
 		{
 			// Clear signers extra details
 			listViewSignedFileProperties.Items.Clear();
-			ListViewItem lvi = new ListViewItem();			
+			ListViewItem lvi;			
 
 			try
 			{				
 				// Signature Format
 				lvi = listViewSignedFileProperties.Items.Add("Signature Format");				
-				lvi.SubItems.Add(pv.SignatureStandard.ToString());
+				lvi.SubItems.Add(cadesVerify.SignatureStandard.ToString());
 				lvi.ImageIndex = 8;
 
 				// Issuer name
@@ -680,8 +680,8 @@ namespace P7SViewer
 				// Signed document
 				lvi = listViewSignedFileProperties.Items.Add(StringEN.listViewSignedFilePropertiesSignedDocumentName);
 				lvi.ImageIndex = 29;
-				if (!String.IsNullOrEmpty(pv.DocumentName))
-					lvi.SubItems.Add(pv.DocumentName);
+				if (!String.IsNullOrEmpty(cadesVerify.DocumentName))
+					lvi.SubItems.Add(cadesVerify.DocumentName);
 				else 
 					lvi.SubItems.Add(StringEN.SignerStatusInformationUnknown);
 
@@ -722,7 +722,7 @@ namespace P7SViewer
 			}
 		}
 
-		private MiroDor.Cades.CadesVerify pv;
+		private MiroDor.Cades.CadesVerify cadesVerify;
 		/// <summary>
 		/// Verifies the signed file and keeps the result for later use
 		/// </summary>
@@ -736,7 +736,7 @@ namespace P7SViewer
 				Application.DoEvents();
 					
 				// Returns the extraced signers list
-				pv = new CadesVerify(inputFile, 
+				cadesVerify = new CadesVerify(inputFile, 
 					(string)buttonSelectSource.Tag);					
 			}
 			catch
@@ -757,7 +757,7 @@ namespace P7SViewer
 			try 
 			{
 				X509Certificate2UI.DisplayCertificate(
-					pv.Signatures[comboBoxSigners.SelectedIndex].SignatureCertificate);
+					cadesVerify.Signatures[comboBoxSigners.SelectedIndex].SignatureCertificate);
 			}
 			catch(Exception ex)
 			{
@@ -770,8 +770,8 @@ namespace P7SViewer
 			// Show signer details in listView
 			try 	
 			{
-				if (pv.Signatures.Count > 0)
-					ShowSigner(pv.Signatures[comboBoxSigners.SelectedIndex]);
+				if (cadesVerify.Signatures.Count > 0)
+					ShowSigner(cadesVerify.Signatures[comboBoxSigners.SelectedIndex]);
 			}
 			catch (Exception ex)
 			{
@@ -798,7 +798,7 @@ namespace P7SViewer
 				string fullPath = Path.GetTempPath() + fileName;
 
 				// Write temp file
-				File.WriteAllBytes (fullPath, pv.UnsignedDocument);
+				File.WriteAllBytes (fullPath, cadesVerify.UnsignedDocument);
 				Process.Start(fullPath);
 			}
 			catch (Exception ex)
@@ -869,7 +869,7 @@ namespace P7SViewer
 				if (dlgSaveFile.ShowDialog() != DialogResult.OK)
 					return;
 
-				File.WriteAllBytes (dlgSaveFile.FileName, pv.UnsignedDocument);
+				File.WriteAllBytes (dlgSaveFile.FileName, cadesVerify.UnsignedDocument);
 				MessageBox.Show(StringEN.MessageBoxSaveP7SUnsignedFile, StringEN.MessageBoxInformation , MessageBoxButtons.OK , MessageBoxIcon.Information);
 			}
 			catch (Exception ex)
@@ -885,7 +885,7 @@ namespace P7SViewer
 
 		private void buttonTimeStampInformation_Click(object sender, System.EventArgs e)
 		{			
-			using (TimeStamp tsi = new TimeStamp(pv.Signatures[comboBoxSigners.SelectedIndex].TimestampInfo))
+			using (TimeStamp tsi = new TimeStamp(cadesVerify.Signatures[comboBoxSigners.SelectedIndex].TimestampInfo))
 				tsi.ShowDialog();
 		}
 		private void linkLabelBuy_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
