@@ -294,11 +294,11 @@ namespace P7SSigner
                     return;
                 }
                 SaveSettings();
-                MiroDor.Cades.CadesSignature signature = Helper.BuilSignatureObject();
+                MiroDor.Cades.CadesSignature signature = Helper.BuildSignatureObject();
                 if (Directory.Exists(textBoxSource.Text))
                 {
                     foreach (FileInfo file in new DirectoryInfo(textBoxSource.Text).GetFiles())
-                        File.WriteAllBytes(Path.Combine(textBoxDestination.Text, file.Name + "." + Helper.getSignatureFormatExtension), signature.ApplyDigitalSignature(file.FullName));
+                        File.WriteAllBytes(Path.Combine(textBoxDestination.Text, file.Name + "." + Helper.signatureFormatExtension), signature.ApplyDigitalSignature(file.FullName));
                     labelStatus.Text = "The files of the source folder were signed.";
                 }
                 else

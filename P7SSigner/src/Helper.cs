@@ -21,7 +21,7 @@ namespace P7SSigner
         /// overwrites it with the lower-cased FileFormat setting, so it always reflects the last
         /// configuration read.
         /// </summary>
-        public static string getSignatureFormatExtension = "p7s";
+        public static string signatureFormatExtension = "p7s";
 
         /// <summary>
         /// Returns the provider name of an RSA private key held by a CryptoAPI provider. If there
@@ -30,15 +30,15 @@ namespace P7SSigner
         /// </summary>
         public static string getCSPName(X509Certificate2 cert)
         {
-            string s_CSPName = string.Empty;
+            string cspName = string.Empty;
             try
             {
                 System.Security.Cryptography.RSACryptoServiceProvider csp = cert.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider;
-                s_CSPName = csp.CspKeyContainerInfo.ProviderName;
+                cspName = csp.CspKeyContainerInfo.ProviderName;
             }
             catch { }
 
-            return s_CSPName;
+            return cspName;
         }
 
         public static string getCertificateInfo(X509Certificate2 cert, string certificateLocation)
@@ -144,7 +144,7 @@ namespace P7SSigner
         /// <summary>
         /// Builds from the default configuration file.
         /// </summary>
-        public static CadesSignature BuilSignatureObject()
+        public static CadesSignature BuildSignatureObject()
         {
             return BuildSignatureObject(Txt.defaultConfigurationFile);
         }
@@ -224,7 +224,7 @@ namespace P7SSigner
                 signature.HashAlgorithm = GetHashAlgorithm(settings.DigitalSignatureHashAlgorithm);
 
                 // Stored in lower case so output names come out like "report.pdf.p7s".
-                getSignatureFormatExtension = settings.FileFormat.ToLower();
+                signatureFormatExtension = settings.FileFormat.ToLower();
                 //Get timestamping configuration
                 if (settings.TimestampDocument)
                 {
@@ -274,7 +274,7 @@ namespace P7SSigner
         /// device must hold a private key with the certificate's modulus and public exponent. Each
         /// failure throws, and success returns nothing.
         /// </summary>
-        public static void TestPkcs11Connection(string pkcs11LibraryPath, int slotNumber, string _smartCardPin, System.Security.Cryptography.X509Certificates.X509Certificate2 PKCS11SignatureCertificate)
+        public static void TestPkcs11Connection(string pkcs11LibraryPath, int slotNumber, string smartCardPin, System.Security.Cryptography.X509Certificates.X509Certificate2 pkcs11SignatureCertificate)
         {
             try
             {
@@ -303,14 +303,14 @@ namespace P7SSigner
                     using (Net.Pkcs11Interop.HighLevelAPI.Session session = slot.OpenSession(Net.Pkcs11Interop.Common.SessionType.ReadOnly))
                     {
                         // Log in as a normal user
-                        session.Login(Net.Pkcs11Interop.Common.CKU.CKU_USER, _smartCardPin);
+                        session.Login(Net.Pkcs11Interop.Common.CKU.CKU_USER, smartCardPin);
 
 
-                        Org.BouncyCastle.X509.X509CertificateParser x509Prs = new Org.BouncyCastle.X509.X509CertificateParser();
-                        Org.BouncyCastle.X509.X509Certificate signingCertHolder = x509Prs.ReadCertificate(PKCS11SignatureCertificate.RawData);
+                        Org.BouncyCastle.X509.X509CertificateParser certificateParser = new Org.BouncyCastle.X509.X509CertificateParser();
+                        Org.BouncyCastle.X509.X509Certificate signingCertificate = certificateParser.ReadCertificate(pkcs11SignatureCertificate.RawData);
 
                         //Get public key
-                        Org.BouncyCastle.Crypto.AsymmetricKeyParameter publicKey = signingCertHolder.GetPublicKey();
+                        Org.BouncyCastle.Crypto.AsymmetricKeyParameter publicKey = signingCertificate.GetPublicKey();
 
                         // Only RSA keys can be matched, because the search below uses the modulus
                         // and exponent.
@@ -349,10 +349,10 @@ namespace P7SSigner
                         privateKeySearchTemplate.Add(new Net.Pkcs11Interop.HighLevelAPI.ObjectAttribute(Net.Pkcs11Interop.Common.CKA.CKA_PUBLIC_EXPONENT, rsaPublicKey.Exponent.ToByteArrayUnsigned()));
 
                         // Look for private key corresponding to the public key used by certificate 
-                        List<Net.Pkcs11Interop.HighLevelAPI.ObjectHandle> certificateHandles = session.FindAllObjects(privateKeySearchTemplate);
+                        List<Net.Pkcs11Interop.HighLevelAPI.ObjectHandle> signingKeyHandles = session.FindAllObjects(privateKeySearchTemplate);
 
                         // Check if the private key was found
-                        if (certificateHandles.Count == 0)
+                        if (signingKeyHandles.Count == 0)
                         {
                             throw new System.Security.Cryptography.CryptographicException("Private key of the selected certificate was not found on the device.");
                         }

@@ -184,7 +184,7 @@ namespace P7SSigner
                         {
                             try
                             {
-                               File.WriteAllBytes(Path.Combine(args[1], f.Name + "." + Helper.getSignatureFormatExtension), signature.ApplyDigitalSignature(Path.Combine(args[0], f.Name)));
+                               File.WriteAllBytes(Path.Combine(args[1], f.Name + "." + Helper.signatureFormatExtension), signature.ApplyDigitalSignature(Path.Combine(args[0], f.Name)));
                             }
                             catch (Exception exception)
                             {
