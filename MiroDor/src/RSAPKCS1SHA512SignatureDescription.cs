@@ -26,11 +26,11 @@ namespace MiroDor
                 throw new ArgumentNullException("key");
             }
 
-            RSAPKCS1SignatureDeformatter item = new RSAPKCS1SignatureDeformatter(key);
+            RSAPKCS1SignatureDeformatter deformatter = new RSAPKCS1SignatureDeformatter(key);
             // The hash name must match DigestAlgorithm, because the deformatter compares a 64-byte
             // SHA-512 digest.
-            item.SetHashAlgorithm("SHA512");
-            return item;
+            deformatter.SetHashAlgorithm("SHA512");
+            return deformatter;
         }
 
         public override AsymmetricSignatureFormatter CreateFormatter(AsymmetricAlgorithm key)
@@ -40,10 +40,10 @@ namespace MiroDor
                 throw new ArgumentNullException("key");
             }
 
-            RSAPKCS1SignatureFormatter item = new RSAPKCS1SignatureFormatter(key);
+            RSAPKCS1SignatureFormatter formatter = new RSAPKCS1SignatureFormatter(key);
             // A signature made here verifies only with a deformatter also set to SHA512.
-            item.SetHashAlgorithm("SHA512");
-            return item;
+            formatter.SetHashAlgorithm("SHA512");
+            return formatter;
         }
     }
 }

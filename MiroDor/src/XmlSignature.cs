@@ -54,7 +54,6 @@ namespace MiroDor
 
                 doc.Load(inputFile);
 
-                var signedXml = new SignedXml(doc);
                 var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 return nodeList.Count;
@@ -76,7 +75,6 @@ namespace MiroDor
 
                 doc.Load(inputFile);
 
-                var signedXml = new SignedXml(doc);
                 var nodeList = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl); // get number of Signature tags
 
                 return nodeList.Count;

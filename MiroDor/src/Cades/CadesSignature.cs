@@ -14,6 +14,7 @@ using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509.Qualified;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.Esf;
+using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Asn1.Ocsp;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1;
@@ -234,7 +235,7 @@ namespace MiroDor.Cades
             }
             // It applies to the later CAdES signatures of this instance.
             signaturePolicy = new Org.BouncyCastle.Asn1.Esf.SignaturePolicyIdentifier(new Org.BouncyCastle.Asn1.Esf.SignaturePolicyId
-                (DerObjectIdentifier.GetInstance(new DerObjectIdentifier(policyIdentifier.Replace("urn:oid:", ""))),
+                (new DerObjectIdentifier(policyIdentifier.Replace("urn:oid:", "")),
                 new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(policyDigestAlgorithm),
                 new DerOctetString(policyHash)), spUri == null ? null : new SigPolicyQualifierInfo[] { spUri }));
         }
@@ -361,9 +362,8 @@ namespace MiroDor.Cades
 
                                 for (int i = 0; i < genNames.Length; i++)
                                 {
-                                    // Tag 6 is uniformResourceIdentifier in GeneralName, encoded
-                                    // as an IA5String.
-                                    if (genNames[i].TagNo == 6)
+                                    // A uniformResourceIdentifier is encoded as an IA5String.
+                                    if (genNames[i].TagNo == Org.BouncyCastle.Asn1.X509.GeneralName.UniformResourceIdentifier)
                                     {
                                         string uri = Org.BouncyCastle.Asn1.DerIA5String.GetInstance(genNames[i].Name).GetString();
                                         // Returns the first http or https URI found. When
@@ -562,8 +562,7 @@ namespace MiroDor.Cades
                     // catch signs msg as raw data.
                     CmsSignedData signedData = new CmsSignedData(msg);
                     generator.AddSigner(signerCert, parser.ReadCertificate(signerCert.RawData), hashOID.Value, null, null);
-                    IX509Store certStore = X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new ArrayList()));
-                    certStore = signedData.GetCertificates("Collection");
+                    IX509Store certStore = signedData.GetCertificates("Collection");
                     SignerInformationStore signerStore = signedData.GetSignerInfos();
                     generator.AddCertificates(certStore);
                     generator.AddSigners(signerStore);
@@ -639,9 +638,9 @@ namespace MiroDor.Cades
                         {
                             return CadesBouncyCastleSignature(msg, signerCert);
                         }
-                        catch (Exception ex1)
+                        catch (Exception fallbackException)
                         {
-                            throw new CryptographicException(ex.Message + ":" + ex1.Message);
+                            throw new CryptographicException(ex.Message + ":" + fallbackException.Message);
                         }
                     }
                 }
@@ -674,15 +673,15 @@ namespace MiroDor.Cades
                 Org.BouncyCastle.X509.X509Certificate cert = parser.ReadCertificate(signerCert.RawData);
 
                 IList others = new ArrayList();
-                foreach (SignerInformation x in signerInformationStore.GetSigners())
+                foreach (SignerInformation candidate in signerInformationStore.GetSigners())
                 {
-                    if (x.SignerID.SerialNumber.ToString() == cert.SerialNumber.ToString())
+                    if (candidate.SignerID.SerialNumber.ToString() == cert.SerialNumber.ToString())
                     {
-                        signer = x;
+                        signer = candidate;
                     }
                     else
                     {
-                        others.Add(x);
+                        others.Add(candidate);
                     }
                 }
 
@@ -693,19 +692,19 @@ namespace MiroDor.Cades
 
                 Asn1InputStream tempstream = new Asn1InputStream(new System.IO.MemoryStream(GetTimestampToken(ComputeHash(encryptedHash, TimeStamping.HashAlgorithm))));
                 Asn1EncodableVector unsignedAttributes = new Asn1EncodableVector();
-                Asn1EncodableVector v = new Asn1EncodableVector();
-                v.Add(new DerObjectIdentifier(_ID_TIME_STAMP_TOKEN_));   // id-aa-signatureTimeStampToken
+                Asn1EncodableVector timestampAttribute = new Asn1EncodableVector();
+                timestampAttribute.Add(new DerObjectIdentifier(_ID_TIME_STAMP_TOKEN_));   // id-aa-signatureTimeStampToken
 
                 Asn1Sequence seq = (Asn1Sequence)tempstream.ReadObject();
-                v.Add(new DerSet(seq));
+                timestampAttribute.Add(new DerSet(seq));
 
-                unsignedAttributes.Add(new DerSequence(v));
+                unsignedAttributes.Add(new DerSequence(timestampAttribute));
                 // This replaces all existing unsigned attributes with the timestamp alone.
-                AttributeTable signedAttr = new AttributeTable(unsignedAttributes);
-                signer = SignerInformation.ReplaceUnsignedAttributes(signer, signedAttr);
+                AttributeTable unsignedAttr = new AttributeTable(unsignedAttributes);
+                signer = SignerInformation.ReplaceUnsignedAttributes(signer, unsignedAttr);
                 others.Add(signer);
                 // The other signers are kept, and the updated signer is placed last.
-                signedMessage = CmsSignedData.ReplaceSigners(signedMessage, new SignerInformationStore((System.Collections.ICollection)others));
+                signedMessage = CmsSignedData.ReplaceSigners(signedMessage, new SignerInformationStore(others));
 
 
                 //We get the updated cms bits with the time stamp embedded within the
@@ -732,8 +731,8 @@ namespace MiroDor.Cades
         {
             try
             {
-                CmsSignedData signedMessage1 = new CmsSignedData(signedMessage);
-                SignerInformationStore signerInformationStore = signedMessage1.GetSignerInfos();
+                CmsSignedData cmsSignedData = new CmsSignedData(signedMessage);
+                SignerInformationStore signerInformationStore = cmsSignedData.GetSignerInfos();
 
                 SignerInformation signer = null;
 
@@ -741,17 +740,17 @@ namespace MiroDor.Cades
                 Org.BouncyCastle.X509.X509Certificate cert = parser.ReadCertificate(signerCert.RawData);
 
                 IList others = new ArrayList();
-                foreach (SignerInformation x in signerInformationStore.GetSigners())
+                foreach (SignerInformation candidate in signerInformationStore.GetSigners())
                 {
                     // The signer is matched by serial number only, not by issuer. If no signer
                     // matches, signer stays null and the code that follows throws.
-                    if (x.SignerID.SerialNumber.ToString() == cert.SerialNumber.ToString())
+                    if (candidate.SignerID.SerialNumber.ToString() == cert.SerialNumber.ToString())
                     {
-                        signer = x;
+                        signer = candidate;
                     }
                     else
                     {
-                        others.Add(x);
+                        others.Add(candidate);
                     }
                 }
 
@@ -792,11 +791,11 @@ namespace MiroDor.Cades
                         {
                             // The hash algorithm here is always SHA-256, whatever HashAlgorithm is
                             // set, so it is named: a bare hash value means SHA-1.
-                            OtherHash otherHash = new OtherHash(new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")),
-                                new DerOctetString(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), cert.GetEncoded()))));
+                            OtherHash otherHash = new OtherHash(new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(NistObjectIdentifiers.IdSha256),
+                                new DerOctetString(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(NistObjectIdentifiers.IdSha256), cert.GetEncoded()))));
                             IssuerSerial issuerSerial = new IssuerSerial(new GeneralNames(new GeneralName(cert.IssuerDN)), new DerInteger(cert.SerialNumber));
-                            OtherCertID o = new OtherCertID(otherHash, issuerSerial);
-                            otherCertID.Add(o);
+                            OtherCertID certID = new OtherCertID(otherHash, issuerSerial);
+                            otherCertID.Add(certID);
                         }
                         else
                         {
@@ -809,20 +808,20 @@ namespace MiroDor.Cades
                             // certificates are referenced. Remove matches through X509Certificate2
                             // equality, which compares issuer and serial number.
                             certificatesInChain.Remove(signerCert);
-                            foreach (X509Certificate2 cert1 in certificatesInChain)
+                            foreach (X509Certificate2 chainCertificate in certificatesInChain)
                             {
-                                Org.BouncyCastle.X509.X509Certificate cert2 = parser.ReadCertificate(cert1.RawData);
-                                OtherHash otherHash = new OtherHash(new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")),
-                                    new DerOctetString(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), cert2.GetEncoded()))));
-                                IssuerSerial issuerSerial = new IssuerSerial(new GeneralNames(new GeneralName(cert2.IssuerDN)), new DerInteger(cert2.SerialNumber));
-                                OtherCertID o = new OtherCertID(otherHash, issuerSerial);
-                                otherCertID.Add(o);
+                                Org.BouncyCastle.X509.X509Certificate bcChainCertificate = parser.ReadCertificate(chainCertificate.RawData);
+                                OtherHash otherHash = new OtherHash(new OtherHashAlgAndValue(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(NistObjectIdentifiers.IdSha256),
+                                    new DerOctetString(DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(NistObjectIdentifiers.IdSha256), bcChainCertificate.GetEncoded()))));
+                                IssuerSerial issuerSerial = new IssuerSerial(new GeneralNames(new GeneralName(bcChainCertificate.IssuerDN)), new DerInteger(bcChainCertificate.SerialNumber));
+                                OtherCertID certID = new OtherCertID(otherHash, issuerSerial);
+                                otherCertID.Add(certID);
                             }
                         }
-                        var a = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.21"), new DerSet(new CompleteCertificateRefs(otherCertID.ToArray()).ToAsn1Object()));
+                        var attrCertificateRefs = new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsCertificateRefs, new DerSet(new CompleteCertificateRefs(otherCertID.ToArray()).ToAsn1Object()));
                         // Hashtable.Add throws if this attribute type is already present. The
                         // empty catch then keeps the existing attribute and continues.
-                        unsignedAttributes.Add(a.AttrType, a);
+                        unsignedAttributes.Add(attrCertificateRefs.AttrType, attrCertificateRefs);
                     }
                     catch
                     {
@@ -843,13 +842,13 @@ namespace MiroDor.Cades
                             {
                                 X509Crl x509Crl = new X509Crl(CertificateList.GetInstance(Asn1Object.FromByteArray(item)));
                                 CrlIdentifier crlIdentifier = new CrlIdentifier(x509Crl.IssuerDN, x509Crl.ThisUpdate);
-                                byte[] hash = DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), item);
+                                byte[] hash = DigestUtilities.CalculateDigest(DigestUtilities.GetAlgorithmName(NistObjectIdentifiers.IdSha256), item);
                                 CrlListID crlListID = new CrlListID(new List<CrlValidatedID>() { new CrlValidatedID(new OtherHash(new OtherHashAlgAndValue(
-                                    new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), new DerOctetString(hash))), crlIdentifier) });
+                                    new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(NistObjectIdentifiers.IdSha256), new DerOctetString(hash))), crlIdentifier) });
                                 crlOcspRefs.Add(new CrlOcspRef(crlListID, null, null));
                             }
-                            var a = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.22"), new DerSet(new CompleteRevocationRefs(crlOcspRefs.ToArray()).ToAsn1Object()));
-                            unsignedAttributes.Add(a.AttrType, a);
+                            var attrRevocationRefs = new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsRevocationRefs, new DerSet(new CompleteRevocationRefs(crlOcspRefs.ToArray()).ToAsn1Object()));
+                            unsignedAttributes.Add(attrRevocationRefs.AttrType, attrRevocationRefs);
                         }
 
                     }
@@ -881,13 +880,13 @@ namespace MiroDor.Cades
                                 certificatesInChain.Add(element.Certificate);
                             }
                             certificatesInChain.Remove(signerCert);
-                            foreach (X509Certificate2 cert1 in certificatesInChain)
+                            foreach (X509Certificate2 chainCertificate in certificatesInChain)
                             {
-                                Org.BouncyCastle.X509.X509Certificate cert2 = parser.ReadCertificate(cert1.RawData);
-                                certStructs.Add(cert2.CertificateStructure);
+                                Org.BouncyCastle.X509.X509Certificate bcChainCertificate = parser.ReadCertificate(chainCertificate.RawData);
+                                certStructs.Add(bcChainCertificate.CertificateStructure);
                             }
                         }
-                        var attrCertValues = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.23"), new DerSet(new CertificateValues(certStructs.ToArray()).ToAsn1Object()));
+                        var attrCertValues = new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsCertValues, new DerSet(new CertificateValues(certStructs.ToArray()).ToAsn1Object()));
                         unsignedAttributes.Add(attrCertValues.AttrType, attrCertValues);
                     }
                     catch
@@ -919,8 +918,7 @@ namespace MiroDor.Cades
                                 // A response that does not parse is skipped. It is left out of the
                                 // values and does not fail the signature.
                                 ocsps.Add(BasicOcspResponse.GetInstance(
-                                    BasicOcspResponse.GetInstance(
-                                    Asn1Object.FromByteArray(item))));
+                                    Asn1Object.FromByteArray(item)));
                             }
                             catch { }
 
@@ -937,7 +935,7 @@ namespace MiroDor.Cades
 
                         var otherrevVals = new OtherRevVals(new DerObjectIdentifier("1.2.840.11111.1.9.16.2.24"), otherR);
                         var revValues = new RevocationValues(crls, ocsps, otherrevVals);
-                        var attrRevocationValues = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.24"), new DerSet(revValues.ToAsn1Object()));
+                        var attrRevocationValues = new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsRevocationValues, new DerSet(revValues.ToAsn1Object()));
                         unsignedAttributes.Add(attrRevocationValues.AttrType, attrRevocationValues);
 
 
@@ -965,42 +963,42 @@ namespace MiroDor.Cades
                     {
                         try
                         {
-                            IDigest x = DigestUtilities.GetDigest(new System.Security.Cryptography.Oid(TimeStamping.HashAlgorithm.ToString()).Value);
+                            IDigest digest = DigestUtilities.GetDigest(new System.Security.Cryptography.Oid(TimeStamping.HashAlgorithm.ToString()).Value);
                             byte[] signature = signer.GetSignature();
                             byte[] signaturetimestamp = null;
                             byte[] certs = null;
                             byte[] revocation = null;
 
-                            foreach (var attribute in unsignedAttributes.Values)
+                            foreach (Org.BouncyCastle.Asn1.Cms.Attribute attribute in unsignedAttributes.Values)
                             {
-                                if (((Org.BouncyCastle.Asn1.Cms.Attribute)attribute).AttrType.Equals(PkcsObjectIdentifiers.IdAASignatureTimeStampToken))
+                                if (attribute.AttrType.Equals(PkcsObjectIdentifiers.IdAASignatureTimeStampToken))
                                 {
-                                    signaturetimestamp = ((Org.BouncyCastle.Asn1.Cms.Attribute)attribute).GetEncoded();
+                                    signaturetimestamp = attribute.GetEncoded();
                                 }
-                                if (((Org.BouncyCastle.Asn1.Cms.Attribute)attribute).AttrType.Equals(PkcsObjectIdentifiers.IdAAEtsCertificateRefs))
+                                if (attribute.AttrType.Equals(PkcsObjectIdentifiers.IdAAEtsCertificateRefs))
                                 {
-                                    certs = ((Org.BouncyCastle.Asn1.Cms.Attribute)attribute).GetEncoded();
+                                    certs = attribute.GetEncoded();
                                 }
-                                if (((Org.BouncyCastle.Asn1.Cms.Attribute)attribute).AttrType.Equals(PkcsObjectIdentifiers.IdAAEtsRevocationRefs))
+                                if (attribute.AttrType.Equals(PkcsObjectIdentifiers.IdAAEtsRevocationRefs))
                                 {
-                                    revocation = ((Org.BouncyCastle.Asn1.Cms.Attribute)attribute).GetEncoded();
+                                    revocation = attribute.GetEncoded();
                                 }
                             }
                             // Hash input order is signature value, then signature timestamp, then
                             // certificate references, then revocation references.
-                            x.BlockUpdate(signature, 0, signature.Length);
+                            digest.BlockUpdate(signature, 0, signature.Length);
                             // Each attribute encoding is fed without its tag and length header.
                             // If the signature timestamp, the certificate references or the
                             // revocation references are missing, the null array throws here, and
                             // the catch below leaves the signature without this timestamp.
                             foreach (byte[] encoding in new[] { signaturetimestamp, certs, revocation })
-                                x.BlockUpdate(encoding, GetAsn1HeaderLength(encoding), encoding.Length - GetAsn1HeaderLength(encoding));
+                                digest.BlockUpdate(encoding, GetAsn1HeaderLength(encoding), encoding.Length - GetAsn1HeaderLength(encoding));
 
-                            Asn1InputStream tempstream1 = new Asn1InputStream(new System.IO.MemoryStream(GetTimestampToken(DigestUtilities.DoFinal(x))));
+                            Asn1InputStream tempstream = new Asn1InputStream(new System.IO.MemoryStream(GetTimestampToken(DigestUtilities.DoFinal(digest))));
 
-                            Asn1Sequence seq1 = (Asn1Sequence)tempstream1.ReadObject();
+                            Asn1Sequence seq = (Asn1Sequence)tempstream.ReadObject();
 
-                            var attrTimestamp = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.25"), new DerSet(seq1));
+                            var attrTimestamp = new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsEscTimeStamp, new DerSet(seq));
                             unsignedAttributes.Add(attrTimestamp.AttrType, attrTimestamp);
                             AttributeTable newUnsignedAttributes = new AttributeTable(unsignedAttributes);
 
@@ -1036,7 +1034,7 @@ namespace MiroDor.Cades
                     SignerInformation updatedSigner = SignerInformation.ReplaceUnsignedAttributes(signer, unsignedAttributesAdES);
 
                     IDigest dig = DigestUtilities.GetDigest(new System.Security.Cryptography.Oid(TimeStamping.HashAlgorithm.ToString()).Value);
-                    Org.BouncyCastle.Asn1.Cms.SignedData signedData = Org.BouncyCastle.Asn1.Cms.SignedData.GetInstance(signedMessage1.ContentInfo.Content);
+                    Org.BouncyCastle.Asn1.Cms.SignedData signedData = Org.BouncyCastle.Asn1.Cms.SignedData.GetInstance(cmsSignedData.ContentInfo.Content);
                     byte[] buffer;
                     using (MemoryStream tempStream = new MemoryStream())
                     {
@@ -1056,14 +1054,14 @@ namespace MiroDor.Cades
                     }
 
                     dig.BlockUpdate(buffer, 0, buffer.Length);
-                    byte[] out1 = DigestUtilities.DoFinal(dig);
+                    byte[] archiveHash = DigestUtilities.DoFinal(dig);
 
-                    Asn1Object objectX = Asn1Object.FromByteArray(GetTimestampToken(out1));
+                    Asn1Object archiveTimestampToken = Asn1Object.FromByteArray(GetTimestampToken(archiveHash));
 
-                    var attrTimestampX = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.48"), new DerSet(objectX));
+                    var attrArchiveTimestamp = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.48"), new DerSet(archiveTimestampToken));
                     // Indexer assignment rather than Add, so an existing attribute of the same
                     // type is overwritten instead of throwing a duplicate-key error.
-                    unsignedAttributes[attrTimestampX.AttrType] = attrTimestampX;
+                    unsignedAttributes[attrArchiveTimestamp.AttrType] = attrArchiveTimestamp;
                     AttributeTable newUnsignedAttributes = new AttributeTable(unsignedAttributes);
 
                     updatedSigner = SignerInformation.ReplaceUnsignedAttributes(signer, newUnsignedAttributes);
@@ -1076,10 +1074,10 @@ namespace MiroDor.Cades
 
                 others.Add(signer);
 
-                signedMessage1 = CmsSignedData.ReplaceSigners(signedMessage1, new SignerInformationStore((System.Collections.ICollection)others));
+                cmsSignedData = CmsSignedData.ReplaceSigners(cmsSignedData, new SignerInformationStore(others));
 
                 //get the encoded byte[] of the the signed cms
-                signedMessage = signedMessage1.GetEncoded();
+                signedMessage = cmsSignedData.GetEncoded();
 
                 return signedMessage;
             }

@@ -6,6 +6,7 @@ using System.Security.Cryptography.Pkcs;
 using System.Collections.Generic;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Crypto.Digests;
@@ -91,13 +92,13 @@ namespace MiroDor.Cades
 			try
 			{
 				string signedFileString = File.ReadAllText(signedFile).Replace("-----BEGIN PKCS7-----", "").Replace("-----END PKCS7-----", "");
-				byte[] signedFile2 = Convert.FromBase64String(signedFileString);
-				this.processSignedFile(signedFile2, null);
+				byte[] signedBytes = Convert.FromBase64String(signedFileString);
+				this.processSignedFile(signedBytes, null);
 			}
 			catch
 			{
-				byte[] signedFile2 = File.ReadAllBytes(signedFile);
-				this.processSignedFile(signedFile2, null);
+				byte[] signedBytes = File.ReadAllBytes(signedFile);
+				this.processSignedFile(signedBytes, null);
 			}
 		}
 
@@ -124,8 +125,8 @@ namespace MiroDor.Cades
 			try
 			{
 				string signedFile = System.Text.Encoding.Default.GetString(signedArray).Replace("-----BEGIN PKCS7-----", "").Replace("-----END PKCS7-----", "");
-				byte[] signedFile2 = Convert.FromBase64String(signedFile);
-				this.processSignedFile(signedFile2, null);
+				byte[] signedBytes = Convert.FromBase64String(signedFile);
+				this.processSignedFile(signedBytes, null);
 			}
 			catch
 			{
@@ -157,8 +158,8 @@ namespace MiroDor.Cades
 			try
 			{
 				string signedFile = System.Text.Encoding.Default.GetString(detachedSignedArray).Replace("-----BEGIN PKCS7-----", "").Replace("-----END PKCS7-----", "");
-				byte[] signedFile2 = Convert.FromBase64String(signedFile);
-				this.processSignedFile(signedFile2, originalUnsignedFile);
+				byte[] signedBytes = Convert.FromBase64String(signedFile);
+				this.processSignedFile(signedBytes, originalUnsignedFile);
 			}
 			catch
 			{
@@ -188,7 +189,6 @@ namespace MiroDor.Cades
 			catch
 			{
 				//Maybe its not a detached PKCS#7, or a very simple signature. Some wrongly implement this.
-				CmsProcessableByteArray cmsProcByteArray = new CmsProcessableByteArray(signedArray);
 				// Nothing was read: the parse error is the cause to report.
 				throw;
 			}
@@ -214,7 +214,7 @@ namespace MiroDor.Cades
 				//Check if signature is in CAdES-BES format. This only occurs if the "Signing Certificate" or "Signing Certificate V2" attribute exists.
 				try
 				{
-					if (signer.SignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.12")] != null) //1.2.840.113549.1.9.16.2.12 Signing Certificate
+					if (signer.SignedAttributes[PkcsObjectIdentifiers.IdAASigningCertificate] != null)
 					{
 						this.SignatureStandard = CadesSignatureStandard.CadesBes; //If possible CadesC level, then ok, we will override it later
 					}
@@ -225,7 +225,7 @@ namespace MiroDor.Cades
 
 				try
 				{
-					if (signer.SignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.47")] != null) //1.2.840.113549.1.9.16.2.47 Signing Certificate V2
+					if (signer.SignedAttributes[PkcsObjectIdentifiers.IdAASigningCertificateV2] != null)
 					{
 						this.SignatureStandard = CadesSignatureStandard.CadesBes; //If possible CadesC level, then ok, we will override it later
 					}
@@ -237,9 +237,9 @@ namespace MiroDor.Cades
 				//Now check if signature is in CAdES-C form, by checking if the CAdES-C attributes exists (standard mandates only 1 per signer will appear)
 				try
 				{
-					var CAdES_C_AttrOCSP = signer.UnsignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.21")]; //CompleteCertificateRefs
-					var CAdES_C_AttrSignatureTimestamp = signer.UnsignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.22")]; //CompleteRevocationRefs
-					if (CAdES_C_AttrOCSP != null && CAdES_C_AttrSignatureTimestamp != null)
+					var completeCertificateRefs = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAAEtsCertificateRefs];
+					var completeRevocationRefs = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAAEtsRevocationRefs];
+					if (completeCertificateRefs != null && completeRevocationRefs != null)
 					{
 						this.SignatureStandard = CadesSignatureStandard.CadesC;
 					}
@@ -250,9 +250,9 @@ namespace MiroDor.Cades
 				//Now check if signature is in CAdES-X 1 long form, by checking if the CAdES-X 1 long attribute exists (standard mandates only 1 per signer will appear)
 				try
 				{
-					var CAdES_XL_AttrCertificatesValues_NotUsed = signer.UnsignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.23")]; //Is necessary if the certificate chain is not comprised in the SignedData
-					var CAdES_XL_AttrRevocationValues = signer.UnsignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.24")]; //Is necessary if CRL and OCSP Response are not comprised in the SignedData (as our case)
-					if (CAdES_XL_AttrCertificatesValues_NotUsed != null && CAdES_XL_AttrRevocationValues != null)
+					var certificateValues = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAAEtsCertValues]; //Is necessary if the certificate chain is not comprised in the SignedData
+					var revocationValues = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAAEtsRevocationValues]; //Is necessary if CRL and OCSP Response are not comprised in the SignedData (as our case)
+					if (certificateValues != null && revocationValues != null)
 					{
 						this.SignatureStandard = CadesSignatureStandard.CadesXL;
 					}
@@ -313,7 +313,6 @@ namespace MiroDor.Cades
 				//Try to fetch signer's public key
 				try
 				{
-					IX509Store x509CertStore = X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new System.Collections.ArrayList()));
 					System.Collections.IEnumerator enumerator = cmsSignedData.GetCertificates("Collection").GetMatches(signer.SignerID).GetEnumerator();
 
 					enumerator.MoveNext();

@@ -19,11 +19,6 @@ namespace MiroDor.Certificates
     /// </summary>
     internal static class EcdsaSignatureEncoding
     {
-        /// <summary>
-        /// Same OID as EcdsaPrivateKey.EcPublicKeyOid; both have to stay equal.
-        /// </summary>
-        private const string EcPublicKeyOid = "1.2.840.10045.2.1";
-
         /// <summary>Converts a raw signature R||S to an ASN.1 encoded (DER Ecdsa-Sig-Value) signature.</summary>
         /// <param name="rawSignature">The raw signature R||S (<c>2*FieldSize</c> bytes).</param>
         internal static byte[] RawToDer(byte[] rawSignature)
@@ -143,7 +138,7 @@ namespace MiroDor.Certificates
         /// <summary>True if the CMS signer states the ECC public key algorithm (1.2.840.10045.2.1) as its signature algorithm.</summary>
         internal static bool UsesEcPublicKeyAlgorithm(SignerInformation signer)
         {
-            return signer.EncryptionAlgOid == EcPublicKeyOid;
+            return signer.EncryptionAlgOid == EcdsaPrivateKey.EcPublicKeyOid;
         }
 
         /// <summary>
@@ -194,7 +189,7 @@ namespace MiroDor.Certificates
         /// <summary>The ECC key size in bits, or 0 if the certificate does not use the ECC public key algorithm (RSA).</summary>
         private static int GetEcKeySize(X509Certificate2 certificate)
         {
-            if (new System.Security.Cryptography.Oid(certificate.GetKeyAlgorithm()).Value != EcPublicKeyOid) return 0;
+            if (new System.Security.Cryptography.Oid(certificate.GetKeyAlgorithm()).Value != EcdsaPrivateKey.EcPublicKeyOid) return 0;
 
             using (ECDsa key = certificate.GetECDsaPublicKey())
                 return key == null ? 0 : key.KeySize;

@@ -16,7 +16,7 @@ namespace MiroDor.Certificates
         private const string SmartCardPinProperty = "SmartCardPin";
         private const string RsaKeyOid = "1.2.840.113549.1.1.1";
         private const string DsaKeyOid = "1.2.840.10040.4.1";
-        private const string EcKeyOid = "1.2.840.10045.2.1";
+        private const string EcKeyOid = EcdsaPrivateKey.EcPublicKeyOid;
 
         /// <summary>
         /// Injects the PIN into the certificate's private key. Does nothing if pin is null or empty.

@@ -27,7 +27,7 @@ namespace MiroDor.Xml
 		/// OID of the id-ecPublicKey algorithm; a certificate is treated as EC only when its key
 		/// algorithm resolves to this value.
 		/// </summary>
-		private const string EcPublicKeyOid = "1.2.840.10045.2.1";
+		private const string EcPublicKeyOid = EcdsaPrivateKey.EcPublicKeyOid;
 
 		private static readonly object s_registrationLock = new object();
 		/// <summary>
