@@ -23,11 +23,6 @@ namespace MiroDor.Xml
 		internal const string EcdsaSha256Url = "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256";
 		internal const string EcdsaSha384Url = "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha384";
 		internal const string EcdsaSha512Url = "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha512";
-		/// <summary>
-		/// OID of the id-ecPublicKey algorithm; a certificate is treated as EC only when its key
-		/// algorithm resolves to this value.
-		/// </summary>
-		private const string EcPublicKeyOid = EcdsaPrivateKey.EcPublicKeyOid;
 
 		private static readonly object s_registrationLock = new object();
 		/// <summary>
@@ -39,7 +34,7 @@ namespace MiroDor.Xml
 		internal static bool IsEcCertificate(X509Certificate2 certificate)
 		{
 			return certificate != null &&
-				new Oid(certificate.GetKeyAlgorithm()).Value == EcPublicKeyOid;
+				new Oid(certificate.GetKeyAlgorithm()).Value == EcdsaPrivateKey.EcPublicKeyOid;
 		}
 
 		internal static bool IsEcdsaSignatureMethod(string signatureMethod)
